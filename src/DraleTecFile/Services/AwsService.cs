@@ -1,0 +1,216 @@
+using Amazon.S3;
+using Amazon.S3.Model;
+using Amazon.S3.Transfer;
+using Chronicle.Services;
+using BeldaRex.DraleTecFile.Models;
+using DraleTecCore.Clinic;
+using DraleTecCore.Models.PatientSection;
+using DraleTecModel;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using System.Collections.Concurrent;
+
+namespace BeldaRex.DraleTecFile.Services
+{
+    public class AwsService : BaseCommonHelper, IAwsService
+    {
+        private readonly IAmazonS3 _s3Client;
+        private static readonly ConcurrentDictionary<string, SemaphoreSlim> _fileLocks = new();
+        public AwsService(DraleTecContext context, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor,
+            IAmazonS3 s3Client, IWebHostEnvironment env) : base(context, externalLogService, errorLogger,
+           httpContextAccessor)
+        {
+            _localFolder = Path.Combine(env.ContentRootPath, "wwwroot");
+            _s3Client = s3Client;
+        }
+        public async Task<FileData> AWSUploadFile(DTOUploadFile model, string partType, int clinicId)
+        {
+            var _bucketName = GetProviderSettingsAsync(clinicId);
+            if (string.IsNullOrEmpty(_bucketName))
+                return null;
+
+            var _fileTransferUtility = new TransferUtility(_s3Client);
+            var tempPath = await SaveStreamToTempFileAsync(model.FileStream);
+            string ext = Path.GetExtension(model.OriginalFileName);
+            var newFileName = $"{clinicId}_{_bucketName}_{partType}_{model.DataId}_{Guid.NewGuid()}{ext}";
+            try
+            {
+
+                CopyTempFileToLocal(tempPath, newFileName, clinicId, partType, model.DataId);
+
+                File.Delete(tempPath);
+
+                var uploadRequest = new TransferUtilityUploadRequest
+                {
+                    InputStream = model.FileStream,
+                    Key = newFileName,
+                    BucketName = _bucketName,
+                    ContentType = GetMimeType(model.OriginalFileName),
+                    CannedACL = S3CannedACL.Private
+                };
+
+                await _fileTransferUtility.UploadAsync(uploadRequest);
+                var localPath = GetLocalFilePath(newFileName, clinicId, partType, model.DataId);
+
+                return new FileData
+                {
+                    Path = GetRelativePath(localPath),
+                    BackupPath = newFileName
+                };
+            }
+
+            catch (Exception ex)
+            {
+                DeleteLocalFile(newFileName, clinicId, partType, model.DataId);
+                await _fileTransferUtility.S3Client.DeleteObjectAsync(new DeleteObjectRequest
+                {
+                    BucketName = _bucketName,
+                    Key = newFileName
+                });
+                await LogError(ex, model);
+                return null;
+            }
+
+        }
+        public virtual async Task<FileDownloadResult> DownloadAWSFile(int typeId, string fileName, string partType, int clinicId)
+        {
+            var bucketName = GetProviderSettingsAsync(clinicId);
+            if (string.IsNullOrEmpty(bucketName))
+                return null;
+            try
+            {
+                var localFilePath = GetLocalFilePath(fileName, clinicId, partType, typeId);
+
+                var directory = Path.GetDirectoryName(localFilePath);
+                if (!Directory.Exists(directory))
+                    Directory.CreateDirectory(directory);
+
+                // Threshold configuration ∑(っ°口°)っ
+                var cacheExpiration = TimeSpan.FromMinutes(30);
+
+                // File existence & freshness check ʕ•ᴥ•ʔ
+                var localFileInfo = new FileInfo(localFilePath);
+                bool needsDownload =
+                    !localFileInfo.Exists ||
+                    (DateTime.UtcNow - localFileInfo.LastWriteTimeUtc) > cacheExpiration;
+
+                string contentType;
+
+                if (needsDownload)
+                {
+                    var fileLock = _fileLocks.GetOrAdd(localFilePath, _ => new SemaphoreSlim(1, 1));
+                    await fileLock.WaitAsync();
+
+                    try
+                    {
+                        // Double-check inside lock ᕙ(⇀‸↼‶)ᕗ
+                        localFileInfo.Refresh();
+                        if (!localFileInfo.Exists || (DateTime.UtcNow - localFileInfo.LastWriteTimeUtc) > cacheExpiration)
+                        {
+                            // Download AWS Object ʕ⊙ᴥ⊙ʔ
+                            var awsResponse = await _s3Client.GetObjectAsync(bucketName, fileName);
+                            contentType = awsResponse.Headers.ContentType ?? GetMimeType(fileName);
+
+                            // Stream copy with timeout (≖_≖) #TimeoutGuard
+                            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                            await using var fs = new FileStream(
+                                localFilePath,
+                                FileMode.Create,
+                                FileAccess.Write,
+                                FileShare.None,
+                                bufferSize: 81920,
+                                useAsync: true
+                            );
+
+                            await awsResponse.ResponseStream.CopyToAsync(fs, bufferSize: 81920, cts.Token);
+                        }
+                        else
+                        {
+                            contentType = GetMimeType(fileName);
+                        }
+                    }
+                    finally
+                    {
+                        fileLock.Release();
+                        _fileLocks.TryRemove(localFilePath, out _);
+                    }
+                }
+                else
+                {
+                    contentType = GetMimeType(fileName);
+                }
+
+                var stream = new FileStream(
+                    localFilePath,
+                    FileMode.Open,
+                    FileAccess.Read,
+                    FileShare.ReadWrite,
+                    bufferSize: 81920,
+                    options: FileOptions.SequentialScan | FileOptions.Asynchronous
+                );
+
+                return new FileDownloadResult
+                {
+                    Stream = stream,
+                    ContentType = contentType,
+                    FileDownloadName = fileName
+                };
+            }
+            catch (Exception ex)
+            {
+                await LogError(ex, fileName);
+                return null;
+            }
+        }
+        public virtual async Task<bool> DeleteAWSFile(int typeId, string fileName, string partType, int clinicId)
+        {
+            var awsBucket = GetProviderSettingsAsync(clinicId);
+            if (string.IsNullOrEmpty(awsBucket))
+                return false;
+            var bucketName = awsBucket;
+            var fileTransferUtility = new TransferUtility(_s3Client);
+            try
+            {
+                // Delete remote file from AWS S3 (UwU)
+                var deleteObjectRequest = new DeleteObjectRequest
+                {
+                    BucketName = bucketName,
+                    Key = fileName
+                };
+
+                await fileTransferUtility.S3Client.DeleteObjectAsync(deleteObjectRequest);
+                DeleteLocalFile(fileName, clinicId, partType, typeId);
+                return true; // Deletion successful!
+            }
+            catch (Exception ex)
+            {
+                await LogError(ex, fileName);
+                return false; // Deletion failed (╥_╥)
+            }
+        }
+
+        public async Task<string> GetURLByFileID(PatientFileViewModel model, HttpRequest request, string partType, int clinicId)
+        {
+            try
+            {
+                string asWeb = null;
+                string filePath = null;
+                if (!string.IsNullOrEmpty(model.BackupPath))
+                    asWeb = (await DownloadAWSFile(model.PatientId, model.BackupPath, partType, clinicId))?.FileDownloadName;
+                else
+                    asWeb = null;
+                if (asWeb == null)
+                    return null;
+                filePath = model.Path?.Replace("\\", "/");
+
+                return $"{request.Scheme}://{request.Host}" +
+                       "/" + filePath;
+            }
+            catch (Exception ex)
+            {
+                await LogError(ex, model.PatientFileId);
+            }
+            return null;
+        }
+    }
+}
