@@ -3,7 +3,6 @@ using Chronicle.Services;
 using DraleTecCore.Enums;
 using DraleTecCore.Models.ClinicSection.ClinicConfig;
 using DraleTecCore.Models.ClinicUserSection;
-using DraleTecCore.Models.SystemSection.SystemConfig;
 using DraleTecModel;
 using DraleTecModel.ClinicSection;
 using DraleTecModel.ClinicUserSection;

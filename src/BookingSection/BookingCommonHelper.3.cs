@@ -1,9 +1,6 @@
 using AutoMapper;
-using BeldaRex.Common;
 using DraleTecCore.Enums;
-using DraleTecModel.ApplicationUserSection;
 using DraleTecModel.BookingSection;
-using DraleTecPost.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -14,9 +11,7 @@ using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
-using DraleTecPost.Pagination;
 using DraleTecModel.ClinicSection;
-using DraleTecCore.HttpPostModels;
 using DraleTecModel.MedicalStaffSection;
 
 namespace BeldaRex.BookingSection

@@ -8,19 +8,12 @@ using DraleTecModel.BookingSection;
 using DraleTecCore.Helpers;
 using DraleTecCore.Models;
 using DraleTecCore.Models.BookingSection;
-using DraleTecModel.FormsBuilderSection;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;
 using Newtonsoft.Json.Linq;
 using DraleTecModel.MedicalStaffSection;
-using DraleTecModel.BasicClinicUserSection;
-using DraleTecModel.BranchSection;
 using DraleTecModel.PatientSection;
-using DraleTecModel.Enums;
 using DraleTecCore.Models.PatientSection;
-using DraleTecModel.Errors;
-using DraleTecCore.Services;
 using Microsoft.EntityFrameworkCore;
-using DraleTecModel.Resources;
 
 namespace BeldaRex.BookingSection
 {

@@ -1,10 +1,10 @@
 using AutoMapper;
 using Chronicle.Services;
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.BundleSection;
-using HealthyPlusModel;
-using HealthyPlusModel.BundleSection;
-using HealthyPlusModel.PatientSection.PatientBundleSection;
+using DraleTecCore.Models;
+using DraleTecCore.Models.BundleSection;
+using DraleTecModel;
+using DraleTecModel.BundleSection;
+using DraleTecModel.PatientSection.PatientBundleSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -15,7 +15,7 @@ namespace BeldaRex.BundleSection
 {
     public class BundleCommonHelper : BaseCommonHelper, IBundleCommonHelper
     {
-        public BundleCommonHelper(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
+        public BundleCommonHelper(DraleTecContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
         {
         }
 

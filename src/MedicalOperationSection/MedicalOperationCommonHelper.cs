@@ -1,18 +1,17 @@
 using AutoMapper;
 using Chronicle.Services;
 using BeldaRex;
-using HealthyPlusCore.Enums;
-using HealthyPlusCore.Enums.Table;
-using HealthyPlusCore.Helpers;
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.MedicalOperationSection;
-using HealthyPlusCore.Models.PatientSection;
-using HealthyPlusModel;
-using HealthyPlusModel.AssetSection;
-using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.MedicalOperationSection;
-using HealthyPlusModel.MedicalStaffSection;
-using HealthyPlusModel.PatientSection;
+using DraleTecCore.Enums;
+using DraleTecCore.Enums.Table;
+using DraleTecCore.Helpers;
+using DraleTecCore.Models;
+using DraleTecCore.Models.MedicalOperationSection;
+using DraleTecCore.Models.PatientSection;
+using DraleTecModel;
+using DraleTecModel.ClinicSection;
+using DraleTecModel.MedicalOperationSection;
+using DraleTecModel.MedicalStaffSection;
+using DraleTecModel.PatientSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -32,7 +31,7 @@ namespace BeldaRex.MedicalOperationSection
     public class MedicalOperationCommonHelper : BaseCommonHelper, IMedicalOperationCommonHelper
     {
 
-        public MedicalOperationCommonHelper(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
+        public MedicalOperationCommonHelper(DraleTecContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
         {
         }
 

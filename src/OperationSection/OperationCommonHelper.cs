@@ -1,18 +1,10 @@
 using AutoMapper;
 using BeldaRex;
-using BeldaRex.LaboratorySection;
 using BeldaRex.OperationSection;
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.General;
-using HealthyPlusCore.Models.LaboratorySection;
-using HealthyPlusCore.Models.OperationSection;
-using HealthyPlusCore.ViewModels.FinancialAffairs;
-using HealthyPlusCore.ViewModels.General;
-using HealthyPlusCore.ViewModels.LaboratorySection;
-using HealthyPlusModel;
-using HealthyPlusModel.LaboratorySection;
-using HealthyPlusModel.OperationSection;
-using HealthyPlusPost.HttpClient_;
+using DraleTecCore.Models;
+using DraleTecCore.Models.OperationSection;
+using DraleTecModel;
+using DraleTecModel.OperationSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.EntityFrameworkCore;
@@ -33,7 +25,7 @@ namespace BeldaRex.OperationSection
 {
     public class OperationCommonHelper : BaseCommonHelper, IOperationCommonHelper
     {
-        public OperationCommonHelper(HealthyPlusContext db,
+        public OperationCommonHelper(DraleTecContext db,
             IExternalApiLoggingService externalLogService,
             IErrorLoggingService errorLogger,
             IHttpContextAccessor httpContextAccessor)

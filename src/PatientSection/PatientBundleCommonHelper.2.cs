@@ -1,12 +1,7 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using BeldaRex.SharedSection.Cache;
 using DraleTecCore.Enums.Table;
-using DraleTecCore.Models.JsonBody.FilterBody;
 using DraleTecCore.Models.PatientSection.PatientBundleSection;
-using DraleTecCore.StaticLists.EntityCollections.Basics;
-using DraleTecCore.StaticLists.ResponseMessages;
-using DraleTecCore.StaticLists.StaticListFunctions.Exceptions;
 using DraleTecModel;
 using DraleTecModel.BundleSection;
 using DraleTecModel.PatientSection.PatientBundleSection;

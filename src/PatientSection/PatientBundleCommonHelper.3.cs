@@ -1,25 +1,17 @@
-using HealthyPlusModel.BundleSection;
-using HealthyPlusModel.PatientSection.PatientBundleSection;
-using BeldaRex.HealthyPlusException;
-using BeldaRex.Interface;
-using BeldaRex.PatientSection.Interface;
-using HealthyPlusCore.Enums.Resource;
-using HealthyPlusCore.Enums.Table;
-using HealthyPlusCore.Enums.User;
-using HealthyPlusCore.Helpers;
-using HealthyPlusCore.Models;
-using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.DoctorSection.DoctorAttendanceSection;
-using HealthyPlusModel.ExpensesSection;
-using HealthyPlusModel.IncomeSection;
-using HealthyPlusModel.OperationSection;
-using HealthyPlusModel.PatientSection;
+using DraleTecModel.BundleSection;
+using DraleTecModel.PatientSection.PatientBundleSection;
+using DraleTecCore.Enums.Table;
+using DraleTecCore.Helpers;
+using DraleTecCore.Models;
+using DraleTecModel.ClinicSection;
+using DraleTecModel.OperationSection;
+using DraleTecModel.PatientSection;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using HealthyPlusModel;
-using HealthyPlusModel.ClinicUserSection;
+using DraleTecModel;
+using DraleTecModel.ClinicUserSection;
 
 namespace BeldaRex.PatientSection
 {

@@ -1,45 +1,14 @@
 using AutoMapper;
 using Azure.Core;
 using Chronicle.Services;
-using BeldaRex.DoctorSection.NurseSection;
-using HealthyPlusCore.Enums.Core;
-using HealthyPlusCore.Enums.Table;
-using HealthyPlusCore.Helpers;
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.BillSection;
-using HealthyPlusCore.Models.BundleSection;
-using HealthyPlusCore.Models.ClinicBranchSection;
-using HealthyPlusCore.Models.ClinicLockerSection;
-using HealthyPlusCore.Models.ClinicOfferSection;
-using HealthyPlusCore.Models.ConfigrationSection;
-using HealthyPlusCore.Models.DoctorSection.NurseSection;
-using HealthyPlusCore.Models.DoctorSection.ReservationSection;
-using HealthyPlusCore.Models.OfferSection.PatientOffserSection;
-using HealthyPlusCore.Models.PaymentSection;
-using HealthyPlusCore.Models.PaymentType;
-using HealthyPlusCore.Models.PaymentType.NurseFund;
-using HealthyPlusCore.Models.PaymentType.Office;
-using HealthyPlusCore.Models.PatientScoreSection;
-using HealthyPlusCore.Models.PatientSection.BillingSection;
-using HealthyPlusCore.Models.PatientSection.PatientBundleSection;
-using HealthyPlusCore.Models.PatientSection.PatientDeviceNoteSection;
-using HealthyPlusCore.Models.PatientSection.PatientFinance;
-using HealthyPlusCore.Models.PatientSection.PatientNoteSection;
+using DraleTecCore.Enums.Table;
+using DraleTecCore.Helpers;
+using DraleTecCore.Models;
+using DraleTecCore.Models.BundleSection;
+using DraleTecCore.Models.PatientSection.PatientBundleSection;
 
-using HealthyPlusCore.Models.PatientSection.PatientTransactionsSection;
-using HealthyPlusCore.Models.PatientSection.PatientTransactionsSection.PatientCurrency;
-using HealthyPlusCore.Models.PatientSection.PatientTransactionsSection.PatientWallet;
-using HealthyPlusCore.Models.PatientSection.QueueSection;
-using HealthyPlusCore.Models.PatientSection.TaxFileSection;
-using HealthyPlusCore.Models.PrescriptionSection;
-using HealthyPlusCore.Models.ProductSection;
-using HealthyPlusCore.Models.TarmeezSection;
-using HealthyPlusCore.Models.TreatmentPlanSection;
-using HealthyPlusCore.Models.UsersSection;
-using HealthyPlusModel;
-using HealthyPlusModel.PatientSection.PatientBundleSection;
-using HealthyPlusModel.PatientSection.PatientTransactionsSection.PatientCurrency;
-using HealthyPlusModel.PatientSection.PatientTransactionsSection.PatientWallet;
+using DraleTecModel;
+using DraleTecModel.PatientSection.PatientBundleSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -47,7 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Patient = HealthyPlusModel.PatientSection.Patient;
+using Patient = DraleTecModel.PatientSection.Patient;
 
 namespace BeldaRex.PatientSection
 {
@@ -56,7 +25,7 @@ namespace BeldaRex.PatientSection
     /// </summary>
     public partial class PatientBundleCommonHelper : BaseCommonHelper, IPatientBundleCommonHelper
     {
-        public PatientBundleCommonHelper(HealthyPlusContext db, IExternalApiLoggingService externalLogService,IErrorLoggingService errorLogger,IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
+        public PatientBundleCommonHelper(DraleTecContext db, IExternalApiLoggingService externalLogService,IErrorLoggingService errorLogger,IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
         {
         }
 

@@ -1,18 +1,12 @@
-using Chronicle.Exceptions;
 using Chronicle.Services;
-using HealthyPlusCore.Enums;
-using HealthyPlusCore.Enums.ClinicSection.PaymentMethod;
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.ClinicMoneyTransactionSection;
-using HealthyPlusCore.Models.ClinicSection;
-using HealthyPlusCore.Models.OperationRecordSection;
-using HealthyPlusCore.Models.PatientSection;
-using HealthyPlusCore.Models.PatientSection.PatientBundleSection;
-using HealthyPlusCore.Models.PatientSection.PatientPackageSection;
-using HealthyPlusModel;
-using HealthyPlusModel.AppointmentSection;
-using HealthyPlusModel.PatientSection.PatientPackageSection;
-using HealthyPlusPost.Models.PatientSection;
+using DraleTecCore.Enums;
+using DraleTecCore.Models;
+using DraleTecCore.Models.ClinicSection;
+using DraleTecCore.Models.PatientSection;
+using DraleTecCore.Models.PatientSection.PatientBundleSection;
+using DraleTecCore.Models.PatientSection.PatientPackageSection;
+using DraleTecModel;
+using DraleTecModel.PatientSection.PatientPackageSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -20,11 +14,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using HealthyPlusModel.PatientSection;
-using BeldaRex.ClinicSection;
-using HealthyPlusModel.StockTransactionSection.Sales;
-using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.ClinicUserSection;
+using DraleTecModel.PatientSection;
+using DraleTecModel.StockTransactionSection.Sales;
+using DraleTecModel.ClinicSection;
+using DraleTecModel.ClinicUserSection;
 using Newtonsoft.Json.Serialization;
 
 namespace BeldaRex.PatientSection
@@ -35,7 +28,7 @@ namespace BeldaRex.PatientSection
     /// </summary>
     public class PatientMoneyPackageCommonHelper : BaseCommonHelper, IPatientMoneyPackageCommonHelper
     {
-        public PatientMoneyPackageCommonHelper(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
+        public PatientMoneyPackageCommonHelper(DraleTecContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, errorLogger, httpContextAccessor)
         {
 
         }

@@ -1,9 +1,9 @@
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.PatientSection;
-using HealthyPlusModel;
-using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.OperationRecordSection;
-using HealthyPlusModel.PatientSection;
+using DraleTecCore.Models;
+using DraleTecCore.Models.PatientSection;
+using DraleTecModel;
+using DraleTecModel.ClinicSection;
+using DraleTecModel.OperationRecordSection;
+using DraleTecModel.PatientSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -16,7 +16,7 @@ namespace BeldaRex.PatientSection;
 public class PatientMoneyTransactionCommonHelper : BaseCommonHelper, IPatientMoneyTransactionCommonHelper
 {
     public PatientMoneyTransactionCommonHelper(
-        HealthyPlusContext db,
+        DraleTecContext db,
         Chronicle.Services.IExternalApiLoggingService externalLogService,
         Chronicle.Services.IErrorLoggingService errorLogger,
         IHttpContextAccessor httpContextAccessor

@@ -2,8 +2,6 @@ using Chronicle.Services;
 using BeldaRex.Interfaces;
 using DraleTecCore.Models;
 using DraleTecCore.Models.StockTransactionSection;
-using DraleTecCore.Models.StockTransactionSection.Sales;
-using DraleTecCore.SessionModels;
 using DraleTecModel;
 using DraleTecModel.OperationRecordSection;
 using DraleTecModel.StockTransactionSection.Sales;

@@ -3,7 +3,6 @@ using Amazon.S3.Model;
 using Amazon.S3.Transfer;
 using Chronicle.Services;
 using BeldaRex.DraleTecFile.Models;
-using DraleTecCore.Clinic;
 using DraleTecCore.Models.PatientSection;
 using DraleTecModel;
 using Microsoft.AspNetCore.Hosting;

@@ -4,7 +4,6 @@ using Chronicle.Services;
 using BeldaRex.DraleTecFile.Models;
 using DraleTecCore.Models.PatientSection;
 using DraleTecModel;
-using DraleTecPost.DraleTec;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;

@@ -3,7 +3,6 @@ using Chronicle.Services;
 using BeldaRex.DraleTecFile.Models;
 using DraleTecCore.Models.PatientSection;
 using DraleTecModel;
-using DraleTecModel.Models.ClincSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;

@@ -1,14 +1,11 @@
 using AutoMapper;
 using Chronicle.Services;
-using HealthyPlusCore.Enums;
-using HealthyPlusCore.Helper;
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.MedicalOperationSection;
-using HealthyPlusCore.Models.MedicalOperationSection.CosmeticSection;
-using HealthyPlusModel;
-using HealthyPlusModel.LockupSection.BodyRegionSection;
-using HealthyPlusModel.LockupSection.CosmeticTypeSection;
-using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
+using DraleTecCore.Enums;
+using DraleTecCore.Models;
+using DraleTecCore.Models.MedicalOperationSection;
+using DraleTecCore.Models.MedicalOperationSection.CosmeticSection;
+using DraleTecModel;
+using DraleTecModel.MedicalOperationSection.CosmeticSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
@@ -20,7 +17,7 @@ public partial class MP_CosmeticProcedureCommonHelper : BaseCommonHelper, IMP_Co
 
     // Constructor
     public MP_CosmeticProcedureCommonHelper(
-        HealthyPlusContext context,
+        DraleTecContext context,
         IExternalApiLoggingService externalLogService,
         IErrorLoggingService errorLogger,
         IHttpContextAccessor httpContextAccessor)

@@ -1,15 +1,15 @@
 using AutoMapper;
 using BeldaRex.MedicalOperationSection.CosmeticSection;
-using HealthyPlusCore.Enums;
-using HealthyPlusCore.Models.MedicalOperationSection.CosmeticSection;
-using HealthyPlusModel;
-using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
+using DraleTecCore.Enums;
+using DraleTecCore.Models.MedicalOperationSection.CosmeticSection;
+using DraleTecModel;
+using DraleTecModel.MedicalOperationSection.CosmeticSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using Chronicle.Services;
-using HealthyPlusModel.MedicalOperationSection;
+using DraleTecModel.MedicalOperationSection;
 
 namespace BeldaRex.MedicalOperationSection.CosmeticSection
 {
@@ -22,7 +22,7 @@ namespace BeldaRex.MedicalOperationSection.CosmeticSection
         public readonly IMapper Mapper;
 
         public MP_LaserCommonHelper(
-            HealthyPlusContext db,
+            DraleTecContext db,
             IExternalApiLoggingService externalLogService,
             IErrorLoggingService errorLogger,
             IHttpContextAccessor httpContextAccessor, IMapper mapper)

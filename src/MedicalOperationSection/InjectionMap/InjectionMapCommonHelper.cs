@@ -1,15 +1,15 @@
-using HealthyPlusCore.Models.MedicalOperationSection.InjectionMap;
-using HealthyPlusModel;
-using HealthyPlusModel.MedicalOperationSection.InjectionMap;
+using DraleTecCore.Models.MedicalOperationSection.InjectionMap;
+using DraleTecModel;
+using DraleTecModel.MedicalOperationSection.InjectionMap;
 using Microsoft.EntityFrameworkCore;
 
 namespace BeldaRex.MedicalOperationSection.InjectionMap;
 
 public class InjectionMapCommonHelper : IInjectionMapCommonHelper
 {
-    private readonly HealthyPlusContext db;
+    private readonly DraleTecContext db;
 
-    public InjectionMapCommonHelper(HealthyPlusContext context)
+    public InjectionMapCommonHelper(DraleTecContext context)
     {
         db = context;
     }
@@ -79,7 +79,7 @@ public class InjectionMapCommonHelper : IInjectionMapCommonHelper
 
     public async Task<bool> SaveMarksForMedicalOperation(
         SavePatientInjectionMarksModel model, int clinicId, string userId,
-        HealthyPlusCore.Enums.UserTypeEnum userType)
+        DraleTecCore.Enums.UserTypeEnum userType)
     {
         // The procedure id must be present and positive; the procedure must also belong to this
         // clinic, or nothing is changed.
