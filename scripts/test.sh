@@ -5,7 +5,9 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-PG_PORT=55432 S3_PORT=55433 AZURE_PORT=55434 LOOPBACK_PORT=55435
+# BELDAREX_PORT_BASE moves the four ports, so that two runs on one machine don't meet.
+base=${BELDAREX_PORT_BASE:-55430}
+PG_PORT=$((base + 2)) S3_PORT=$((base + 3)) AZURE_PORT=$((base + 4)) LOOPBACK_PORT=$((base + 5))
 work=$(mktemp -d /tmp/beldarex-test.XXXXXX)
 chmod 755 "$work"
 pids=()
