@@ -210,10 +210,10 @@ public class BaseCommonHelper : IBaseCommonHelper
             .FirstOrDefaultAsync();
 
         // An offset that is missing or unparseable, or a branch that is missing or deleted, all
-        // fall back to UTC without raising an error. TimeSpan.TryParse accepts "03:00" but may not
-        // accept a leading "+", so check stored formats against it.
+        // fall back to UTC without raising an error. TimeSpan.TryParse refuses a leading "+", so it
+        // is dropped first.
         if (!string.IsNullOrWhiteSpace(offsetString)
-            && TimeSpan.TryParse(offsetString, out var offset))
+            && TimeSpan.TryParse(offsetString.TrimStart('+'), out var offset))
         {
             return DateTime.UtcNow.Add(offset);
         }
