@@ -8,6 +8,7 @@ using DraleTecPost.Bee;
 using DraleTecPost.SMMControl;
 using DraleTecPost.SMSEgypt;
 using DraleTecPost.WhatsApp;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using System.Net;
 
@@ -32,6 +33,22 @@ namespace BeldaRex
         IExternalApiLoggingService _externalLogService;
         private readonly SMSEgyptConfiguration smsEgyptOptions;
         private readonly WhatsAppConfiguration options;
+
+        public MessageHelper(
+            DraleTecContext db,
+            IExternalApiLoggingService externalLogService,
+            IErrorLoggingService errorLogger,
+            IHttpContextAccessor httpContextAccessor,
+            IOptions<SMSEgyptConfiguration> smsEgyptOptions,
+            IOptions<WhatsAppConfiguration> options)
+
+            : base(db, externalLogService, errorLogger, httpContextAccessor)
+
+        {
+            _externalLogService = externalLogService;
+            this.smsEgyptOptions = smsEgyptOptions.Value;
+            this.options = options.Value;
+        }
 
         /// <summary>
         /// Wrapper that keeps only the success flag; the status, body and error text are dropped.
