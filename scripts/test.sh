@@ -47,6 +47,8 @@ azurite_dir="${AZURITE_DIR:-$HOME/.cache/beldarex-azurite}"
     --location "$work/azurite" --skipApiVersionCheck --silent >"$work/azurite.log" 2>&1 &
 pids+=($!)
 
+# The credential the gateway stand-in accepts; the tests send the same.
+export BELDAREX_GATEWAY_KEY="loopback-gateway-key-$RANDOM"
 dotnet build stubs/Loopback -v q --nologo >/dev/null
 dotnet stubs/Loopback/bin/Debug/net10.0/Loopback.dll --urls "http://127.0.0.1:$LOOPBACK_PORT" >"$work/loopback.log" 2>&1 &
 pids+=($!)
