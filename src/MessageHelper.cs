@@ -48,6 +48,8 @@ namespace BeldaRex
             _externalLogService = externalLogService;
             this.smsEgyptOptions = smsEgyptOptions.Value;
             this.options = options.Value;
+            // The WhatsApp sender builds its requests from the same app-wide settings.
+            WhatsAppInterceptor.Config = this.options;
         }
 
         /// <summary>

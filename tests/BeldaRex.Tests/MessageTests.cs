@@ -29,12 +29,11 @@ public class MessageTests : IClassFixture<DatabaseFixture>
         // The app points the senders' static settings at its gateways at startup; here they are loopback.
         AllSysInterceptor.BaseUrl = Gateway + "/allsys";
         SMMControlInterceptor.BaseUrl = Gateway + "/smmcontrol";
-        WhatsAppInterceptor.Config = new WhatsAppConfiguration { BaseUrl = Gateway + "/whatsapp", AccessToken = Key, PhoneNumberId = "app-wide-id" };
     }
 
     private MessageHelper Helper(DraleTecContext db) => new(db, services.ExternalLogger, services.ErrorLogger, services.HttpContextAccessor,
         Options.Create(new SMSEgyptConfiguration { BaseUrl = Gateway + "/smsegypt", UserName = "clinic-account", Password = Key }),
-        Options.Create(WhatsAppInterceptor.Config));
+        Options.Create(new WhatsAppConfiguration { BaseUrl = Gateway + "/whatsapp", AccessToken = Key, PhoneNumberId = "app-wide-id" }));
 
     private int Clinic(ThirdPartyConfig config)
     {

@@ -13,7 +13,7 @@ public class WhatsAppConfiguration
 /// <summary>Builds the requests of the WhatsApp Cloud API; they are sent by the caller.</summary>
 public static class WhatsAppInterceptor
 {
-    /// <summary>Set by the caller from its configuration.</summary>
+    /// <summary>Set by MessageHelper from the WhatsApp options it is given.</summary>
     public static WhatsAppConfiguration Config { get; set; }
 
     /// <summary>Posts the given message (a template message's JSON) to BaseUrl/path with the access token.</summary>
