@@ -46,13 +46,13 @@ namespace BeldaRex.MedicalStaffSection
                     s.ClinicId == clinicId && s.DoctorId == null && s.OperationId == op.OperationId);
             }
 
-            if (doctorOperationTime == null)
+            if (doctorOperationTime == null && op.OperationCategoryId != null)
             {
                 doctorOperationTime = await db.DoctorOperationTimes.FirstOrDefaultAsync(s =>
                     s.ClinicId == clinicId && s.DoctorId == doctorId && s.OperationCategoryId == op.OperationCategoryId);
             }
 
-            if (doctorOperationTime == null)
+            if (doctorOperationTime == null && op.OperationCategoryId != null)
             {
                 doctorOperationTime = await db.DoctorOperationTimes.FirstOrDefaultAsync(s =>
                     s.ClinicId == clinicId && s.DoctorId == null && s.OperationCategoryId == op.OperationCategoryId);

@@ -1,0 +1,8 @@
+namespace BeldaRex.MedicalStaffSection
+{
+    /// <summary>How long a procedure takes for a doctor.</summary>
+    public interface IDoctorOperationTimeCommonHelper : IBaseCommonHelper
+    {
+        Task<int> CalculateDoctorOperationTime(int operationId, int doctorId, int clinicId);
+    }
+}
