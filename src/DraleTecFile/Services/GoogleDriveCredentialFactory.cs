@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using Google.Api.Gax;
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.Storage.V1;
 
@@ -16,7 +17,7 @@ public static class GoogleDriveCredentialFactory
 
     public static StorageClient CreateStorageClient()
     {
-        return StorageClient.Create(CreateCredential());
+        return new StorageClientBuilder { GoogleCredential = CreateCredential(), EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
     }
 
     public static GoogleCredential CreateCredential()
