@@ -52,7 +52,7 @@ namespace BeldaRex.DraleTecFile.Services
             {
                 Directory.CreateDirectory(destinationFolder);
             }
-            var savedFilePath = destinationFolder + @"\" + DateTime.UtcNow.ToString("dddd,dd-MMMM-yyyyTHH-mm-ss") + "." + clinicUserId + "." + new Random().Next(0, 9999999).ToString() + "." + extension;
+            var savedFilePath = Path.Combine(destinationFolder, DateTime.UtcNow.ToString("dddd,dd-MMMM-yyyyTHH-mm-ss") + "." + clinicUserId + "." + new Random().Next(0, 9999999).ToString() + "." + extension);
             return savedFilePath;
         }
         public string UploadPath(string type)
