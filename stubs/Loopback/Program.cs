@@ -3,4 +3,5 @@
 // Google Cloud Storage JSON API. Each area's routes are in a file of their own.
 var app = WebApplication.CreateBuilder(args).Build();
 GatewayRoutes.Map(app);
+StorageRoutes.Map(app);
 app.Run();
