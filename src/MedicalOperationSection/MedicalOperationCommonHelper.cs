@@ -210,7 +210,7 @@ namespace BeldaRex.MedicalOperationSection
                     s.CreatedByType,
                     s.ModifiedByType,
                     s.CreatedDate,
-                    CreatedByName = s.CreatedByType == UserTypeEnum.Clinic && s.CreatedId != null ? userDict.GetValueOrDefault(s.CreatedId).Name : null,
+                    CreatedByName = s.CreatedByType == UserTypeEnum.ClinicUser && s.CreatedId != null ? userDict.GetValueOrDefault(s.CreatedId).Name : null,
                     s.ModifiedDate,
                     ModifiedByName = s.ModifiedId != null ? userDict.GetValueOrDefault(s.ModifiedId).Name : null
                 }
