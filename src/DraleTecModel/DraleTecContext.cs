@@ -84,5 +84,18 @@ public class DraleTecContext : DbContext
             new MedicalOperationType { MedicalOperationTypeId = (int)MedicalOperationTypeEnum.Obstetrics, NameEn = "Obstetrics", NameAr = "توليد" },
             new MedicalOperationType { MedicalOperationTypeId = (int)MedicalOperationTypeEnum.Obesity, NameEn = "Obesity", NameAr = "سمنة" },
             new MedicalOperationType { MedicalOperationTypeId = (int)MedicalOperationTypeEnum.Infertility, NameEn = "Infertility", NameAr = "عقم" });
+
+        // The zones of the face and body diagram: every clinic shares them, no job adds them, and
+        // an injection mark is a foreign key to one. A plain set; SvgPathId names the drawing's shape.
+        modelBuilder.Entity<BodyZone>().HasData(
+            new BodyZone { BodyZoneId = 1, Code = "FOREHEAD", NameEn = "Forehead", NameAr = "الجبهة", View = 1, RegionGroup = "Upper face", SvgPathId = "zone-forehead", SortOrder = 1, IsActive = true },
+            new BodyZone { BodyZoneId = 2, Code = "GLABELLA", NameEn = "Glabella", NameAr = "ما بين الحاجبين", View = 1, RegionGroup = "Upper face", SvgPathId = "zone-glabella", SortOrder = 2, IsActive = true },
+            new BodyZone { BodyZoneId = 3, Code = "CROWS_FEET", NameEn = "Crow's feet", NameAr = "خطوط حول العين", View = 2, RegionGroup = "Upper face", SvgPathId = "zone-crows-feet", SortOrder = 3, IsActive = true },
+            new BodyZone { BodyZoneId = 4, Code = "LIPS", NameEn = "Lips", NameAr = "الشفاه", View = 1, RegionGroup = "Lower face", SvgPathId = "zone-lips", SortOrder = 4, IsActive = true },
+            new BodyZone { BodyZoneId = 5, Code = "CHIN", NameEn = "Chin", NameAr = "الذقن", View = 1, RegionGroup = "Lower face", SvgPathId = "zone-chin", SortOrder = 5, IsActive = true },
+            new BodyZone { BodyZoneId = 6, Code = "ABDOMEN", NameEn = "Abdomen", NameAr = "البطن", View = 1, RegionGroup = "Trunk", SvgPathId = "zone-abdomen", SortOrder = 6, IsActive = true },
+            new BodyZone { BodyZoneId = 7, Code = "ARMS", NameEn = "Upper arms", NameAr = "الذراعان", View = 1, RegionGroup = "Limbs", SvgPathId = "zone-arms", SortOrder = 7, IsActive = true },
+            new BodyZone { BodyZoneId = 8, Code = "THIGHS", NameEn = "Thighs", NameAr = "الفخذان", View = 1, RegionGroup = "Limbs", SvgPathId = "zone-thighs", SortOrder = 8, IsActive = true },
+            new BodyZone { BodyZoneId = 9, Code = "BUTTOCKS", NameEn = "Buttocks", NameAr = "الأرداف", View = 3, RegionGroup = "Trunk", SvgPathId = "zone-buttocks", SortOrder = 9, IsActive = true });
     }
 }

@@ -175,7 +175,7 @@ namespace BeldaRex.MedicalOperationSection
                 return element.ValueKind switch
                 {
                     JsonValueKind.String => element.GetString(),
-                    JsonValueKind.Number => element.TryGetInt64(out var l) ? l : element.GetDouble(),
+                    JsonValueKind.Number => element.TryGetInt64(out var l) ? (object)l : element.GetDouble(),
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
                     JsonValueKind.Null => null,

@@ -84,7 +84,10 @@ namespace BeldaRex.MedicalOperationSection
                 await MedicalOperationDoctorLog(data.DoctorId, data.MedicalOperationId, userType, clinicId, userId);
 
             if (model.ClinicBranchId != data.ClinicBranchId)
+            {
+                data.ClinicBranchId = model.ClinicBranchId;
                 await MedicalOperationClinicBranchLog(data.ClinicBranchId, data.MedicalOperationId, userType, clinicId, userId);
+            }
 
             await db.SaveChangesAsync();
 
@@ -293,7 +296,7 @@ namespace BeldaRex.MedicalOperationSection
                 CreatedByType = userType,
                 CreatedDate = DateTime.UtcNow,
                 ClinicId = clinicId,
-                Code = await NextCode<MedicalOperationDoctorLog>(clinicId),
+                Code = await NextCode<MedicalOperationClinicBranchLog>(clinicId),
                 MedicalOperationId = medicalOperationId,
                 CreatedId = userId,
             });

@@ -2,4 +2,5 @@
 // can't reach: the SMS and WhatsApp gateways, the OpenAI-compatible chat-completions API and the
 // Google Cloud Storage JSON API. Each area's routes are in a file of their own.
 var app = WebApplication.CreateBuilder(args).Build();
+AiRoutes.Map(app);
 app.Run();
