@@ -135,7 +135,7 @@ namespace BeldaRex.MedicalOperationSection
                 // start, up to the next known label line or the end of the text. Singleline lets a
                 // section span several lines. Labels are tried in array order, and the first match
                 // wins.
-                var pattern = $"(?:^|\\n)\\s*(?:{Regex.Escape(label)})\\s*[:：\\-]\\s*(.+?)(?=(?:\\n\\s*(?:complaint|diagnosis|treatment|notes|order|شكوى|تشخيص|علاج|ملاحظات|تعليمات)\\s*[:：\\-])|$)";
+                var pattern = $"(?:^|\\n)\\s*(?:{Regex.Escape(label)})\\s*[:：\\-]\\s*(.+?)(?=(?:\\n\\s*(?:complaint|diagnosis|treatment|plan|notes|order|شكوى|الشكاوى|الشكوى|تشخيص|التشخيص|علاج|العلاج|خطة|ملاحظة|ملاحظات|تعليمات)\\s*[:：\\-])|$)";
                 var match = Regex.Match(text, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (match.Success)
                     return match.Groups[1].Value.Trim();

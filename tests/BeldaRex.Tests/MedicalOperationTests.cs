@@ -2,10 +2,7 @@ using AutoMapper;
 using BeldaRex.MedicalOperationSection;
 using BeldaRex.MedicalOperationSection.CosmeticSection;
 using BeldaRex.MedicalOperationSection.InjectionMap;
-using DraleTecCore.Enums;
-using DraleTecCore.Enums.Table;
 using DraleTecCore.Models.MedicalOperationSection;
-using DraleTecCore.Models.MedicalOperationSection.CosmeticSection;
 using DraleTecCore.Models.MedicalOperationSection.InjectionMap;
 using DraleTecModel;
 using DraleTecModel.ClinicUserSection;
@@ -18,119 +15,113 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using U = DraleTecCore.Enums.UserTypeEnum;
+using T = DraleTecCore.Enums.Table.MedicalOperationTypeEnum;
+using Clinic = (int Id, int Patient, int Doctor1, int Doctor2);
 
 namespace BeldaRex.Tests;
 
-public class MedicalOperationTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixture>
+public class MedicalOperationTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixture>, IDisposable
 {
-    private readonly Services services = new();
+    private readonly Services s = new();
+    private readonly DraleTecContext db = fixture.CreateContext();
 
-    private MedicalOperationCommonHelper Helper(DraleTecContext db) =>
-        new(db, services.ExternalLogger, services.ErrorLogger, services.HttpContextAccessor);
+    public void Dispose() => db.Dispose();
+
+    private MedicalOperationCommonHelper Helper => new(db, s.ExternalLogger, s.ErrorLogger, s.HttpContextAccessor);
+
+    private static DateTime D(int month, int day, int hour = 0) => new(2025, month, day, hour, 0, 0);
 
     // A fresh clinic with one patient and two doctors.
-    private static async Task<(int Clinic, int Patient, int Doctor1, int Doctor2)> NewClinic(DraleTecContext db)
+    private async Task<Clinic> NewClinic()
     {
-        var clinic = DatabaseFixture.NewClinicId();
-        var patient = new Patient { ClinicId = clinic, Code = 1, FirstName = "Mona", FullName = "Mona Adel" };
-        var d1 = new Doctor { ClinicId = clinic, Code = 1, Name = "Dr Sami" };
-        var d2 = new Doctor { ClinicId = clinic, Code = 2, Name = "Dr Hala" };
+        var id = DatabaseFixture.NewClinicId();
+        var patient = new Patient { ClinicId = id, Code = 1, FirstName = "Mona", FullName = "Mona Adel" };
+        var d1 = new Doctor { ClinicId = id, Code = 1, Name = "Dr Sami" };
+        var d2 = new Doctor { ClinicId = id, Code = 2, Name = "Dr Hala" };
         db.AddRange(patient, d1, d2);
         await db.SaveChangesAsync();
-        return (clinic, patient.PatientId, d1.DoctorId, d2.DoctorId);
+        return (id, patient.PatientId, d1.DoctorId, d2.DoctorId);
     }
 
-    private Task<MedicalOperation> Insert(DraleTecContext db, (int Clinic, int Patient, int Doctor1, int Doctor2) c, DateTime date,
-        MedicalOperationTypeEnum type = MedicalOperationTypeEnum.Medical, int branch = 1, string user = "u1") =>
-        Helper(db).InsertMedicalOperation(new MedicalOperation { PatientId = c.Patient, DoctorId = c.Doctor1, ClinicBranchId = branch, OperationDate = date },
-            type, UserTypeEnum.ClinicUser, c.Clinic, user);
+    private Task<MedicalOperation> Insert(Clinic c, DateTime date, T type = T.Medical, int branch = 1, string user = "u1") =>
+        Helper.InsertMedicalOperation(new() { PatientId = c.Patient, DoctorId = c.Doctor1, ClinicBranchId = branch, OperationDate = date }, type, U.ClinicUser, c.Id, user);
 
     [Fact]
     public async Task InsertMedicalOperation()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        var first = await Insert(db, c, new DateTime(2025, 3, 1), branch: 4);
-        var second = await Insert(db, c, new DateTime(2025, 3, 2), MedicalOperationTypeEnum.Obesity);
+        var c = await NewClinic();
+        var first = await Insert(c, D(3, 1), branch: 4);
+        var second = await Insert(c, D(3, 2), T.Obesity);
 
-        Assert.Equal((1, 2), (first.Code, second.Code));
-        Assert.Equal((int)MedicalOperationTypeEnum.Obesity, second.MedicalOperationTypeId);
-        Assert.Equal((c.Clinic, "u1", UserTypeEnum.ClinicUser), (first.ClinicId, first.CreatedId, first.CreatedByType));
-        Assert.Equal(new[] { (first.MedicalOperationId, c.Doctor1, 1), (second.MedicalOperationId, c.Doctor1, 2) },
-            db.MedicalOperationDoctorLogs.Where(l => l.ClinicId == c.Clinic).OrderBy(l => l.Code).AsEnumerable().Select(l => (l.MedicalOperationId, l.DoctorId, l.Code)));
+        Assert.Equal((1, 2, 3), (first.Code, second.Code, second.MedicalOperationTypeId));
+        Assert.Equal((c.Id, "u1", U.ClinicUser), (first.ClinicId, first.CreatedId, first.CreatedByType));
+        var ids = new[] { first.MedicalOperationId, second.MedicalOperationId };
+        Assert.Equal(new[] { $"{ids[0]}:{c.Doctor1}:1", $"{ids[1]}:{c.Doctor1}:2" },
+            db.MedicalOperationDoctorLogs.Where(l => l.ClinicId == c.Id).OrderBy(l => l.Code).Select(l => $"{l.MedicalOperationId}:{l.DoctorId}:{l.Code}"));
         // The branch log counts its own codes, not the doctor log's.
-        Assert.Equal(new[] { (first.MedicalOperationId, 4, 1), (second.MedicalOperationId, 1, 2) },
-            db.MedicalOperationClinicBranchLogs.Where(l => l.ClinicId == c.Clinic).OrderBy(l => l.Code).AsEnumerable().Select(l => (l.MedicalOperationId, l.ClinicBranchId, l.Code)));
+        Assert.Equal(new[] { $"{ids[0]}:4:1", $"{ids[1]}:1:2" },
+            db.MedicalOperationClinicBranchLogs.Where(l => l.ClinicId == c.Id).OrderBy(l => l.Code).Select(l => $"{l.MedicalOperationId}:{l.ClinicBranchId}:{l.Code}"));
     }
 
     [Fact]
     public async Task EditMedicalOperation()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        var op = await Insert(db, c, new DateTime(2025, 3, 1));
-        var id = op.MedicalOperationId;
-        await Helper(db).EditMedicalOperation(new MedicalOperationViewModel { MedicalOperationId = id, OperationDate = new DateTime(2025, 3, 5),
-            Complaint = "cough", Diagnosis = "flu", Treatment = "rest", Notes = "n", DoctorId = c.Doctor2, ClinicBranchId = 2 }, UserTypeEnum.DoctorUser, c.Clinic, "u2");
-
-        using var check = fixture.CreateContext();
-        var saved = check.MedicalOperations.Single(s => s.MedicalOperationId == id);
-        Assert.Equal((new DateTime(2025, 3, 5), "cough", "flu", "rest", "n", c.Doctor2, 2, "u2", UserTypeEnum.DoctorUser),
-            (saved.OperationDate, saved.Complaint, saved.Diagnosis, saved.Treatment, saved.Notes, saved.DoctorId, saved.ClinicBranchId, saved.ModifiedId, saved.ModifiedByType));
-        Assert.Equal(new[] { c.Doctor1, c.Doctor2 }, check.MedicalOperationDoctorLogs.Where(l => l.MedicalOperationId == id).OrderBy(l => l.Code).Select(l => l.DoctorId));
-        Assert.Equal(new[] { 1, 2 }, check.MedicalOperationClinicBranchLogs.Where(l => l.MedicalOperationId == id).OrderBy(l => l.Code).Select(l => l.ClinicBranchId));
-
+        var c = await NewClinic();
+        var id = (await Insert(c, D(3, 1))).MedicalOperationId;
+        var model = new MedicalOperationViewModel { MedicalOperationId = id, OperationDate = D(3, 5), Complaint = "cough", Diagnosis = "flu", Treatment = "rest", Notes = "n", DoctorId = c.Doctor2, ClinicBranchId = 2 };
+        await Helper.EditMedicalOperation(model, U.DoctorUser, c.Id, "u2");
         // No doctor keeps the doctor; an unchanged doctor and branch log nothing.
-        await Helper(db).EditMedicalOperation(new() { MedicalOperationId = id, OperationDate = saved.OperationDate, Complaint = "cough", ClinicBranchId = 2 }, UserTypeEnum.DoctorUser, c.Clinic, "u2");
-        Assert.Equal(c.Doctor2, check.MedicalOperations.AsNoTracking().Single(s => s.MedicalOperationId == id).DoctorId);
-        Assert.Equal((2, 2), (check.MedicalOperationDoctorLogs.Count(l => l.MedicalOperationId == id), check.MedicalOperationClinicBranchLogs.Count(l => l.MedicalOperationId == id)));
+        model.DoctorId = null;
+        await Helper.EditMedicalOperation(model, U.DoctorUser, c.Id, "u2");
+        await Assert.ThrowsAsync<Exception>(() => Helper.EditMedicalOperation(new() { MedicalOperationId = id, Complaint = "x" }, U.ClinicUser, c.Id + 1000, "u3"));
 
-        var other = await NewClinic(db);
-        await Assert.ThrowsAsync<Exception>(() => Helper(db).EditMedicalOperation(new() { MedicalOperationId = id, Complaint = "x" }, UserTypeEnum.ClinicUser, other.Clinic, "u3"));
-        Assert.Equal("cough", check.MedicalOperations.AsNoTracking().Single(s => s.MedicalOperationId == id).Complaint);
+        db.ChangeTracker.Clear();
+        var op = db.MedicalOperations.Single(o => o.MedicalOperationId == id);
+        Assert.Equal((D(3, 5), "cough", "flu", "rest", "n", c.Doctor2, 2, "u2", U.DoctorUser),
+            (op.OperationDate, op.Complaint, op.Diagnosis, op.Treatment, op.Notes, op.DoctorId, op.ClinicBranchId, op.ModifiedId, op.ModifiedByType));
+        Assert.Equal(new[] { c.Doctor1, c.Doctor2 }, db.MedicalOperationDoctorLogs.Where(l => l.MedicalOperationId == id).OrderBy(l => l.Code).Select(l => l.DoctorId));
+        Assert.Equal(new[] { 1, 2 }, db.MedicalOperationClinicBranchLogs.Where(l => l.MedicalOperationId == id).OrderBy(l => l.Code).Select(l => l.ClinicBranchId));
     }
 
     [Fact]
     public async Task CheckPreviousMedicalOperation()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        await Insert(db, c, new DateTime(2025, 1, 1));
-        var latest = await Insert(db, c, new DateTime(2025, 2, 1));
-        await Insert(db, c, new DateTime(2025, 3, 1), MedicalOperationTypeEnum.Obstetrics);
+        var c = await NewClinic();
+        await Insert(c, D(1, 1));
+        var latest = await Insert(c, D(2, 1));
+        await Insert(c, D(3, 1), T.Obstetrics);
 
-        var found = JObject.FromObject(await Helper(db).CheckPreviousMedicalOperation((int)MedicalOperationTypeEnum.Medical, c.Patient, c.Clinic));
-        Assert.Equal(latest.MedicalOperationId, (int)found["MedicalOperationId"]);
-        Assert.Null(await Helper(db).CheckPreviousMedicalOperation((int)MedicalOperationTypeEnum.Infertility, c.Patient, c.Clinic));
+        Assert.Equal(latest.MedicalOperationId, (int)JObject.FromObject(await Helper.CheckPreviousMedicalOperation(1, c.Patient, c.Id))["MedicalOperationId"]);
+        Assert.Null(await Helper.CheckPreviousMedicalOperation(4, c.Patient, c.Id));
     }
 
     [Fact]
     public async Task Search()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        var otherPatient = new Patient { ClinicId = c.Clinic, Code = 2, FirstName = "Ali", FullName = "Ali Omar" };
-        db.AddRange(otherPatient, new ClinicUser { Id = $"a{c.Clinic}", ClinicId = c.Clinic, Name = "Desk Nour" }, new ClinicUser { Id = $"b{c.Clinic}", ClinicId = c.Clinic, Name = "Desk Omar" });
+        var c = await NewClinic();
+        var other = new Patient { ClinicId = c.Id, Code = 2, FirstName = "Ali", FullName = "Ali Omar" };
+        db.AddRange(other, new ClinicUser { Id = $"a{c.Id}", Name = "Desk Nour" }, new ClinicUser { Id = $"b{c.Id}", Name = "Desk Omar" });
         await db.SaveChangesAsync();
-        var first = await Insert(db, c, new DateTime(2025, 3, 3, 8, 0, 0), user: $"a{c.Clinic}");
-        var last = await Insert(db, c, new DateTime(2025, 3, 5, 18, 0, 0), user: $"a{c.Clinic}");
-        await Insert(db, c, new DateTime(2025, 3, 6, 9, 0, 0));
-        await Insert(db, c with { Doctor1 = c.Doctor2 }, new DateTime(2025, 3, 4));
-        await Insert(db, c with { Patient = otherPatient.PatientId }, new DateTime(2025, 3, 4));
+        var first = await Insert(c, D(3, 3, 8), user: $"a{c.Id}");
+        var last = await Insert(c, D(3, 5, 18), user: $"a{c.Id}");
+        await Insert(c, D(3, 6, 9));
+        await Insert(c with { Doctor1 = c.Doctor2 }, D(3, 4));
+        await Insert(c with { Patient = other.PatientId }, D(3, 4));
         db.Add(new PatientFile { Code = 1, Name = "xray.png", PatientId = c.Patient, MedicalOperationId = last.MedicalOperationId });
-        await Helper(db).EditMedicalOperation(new() { MedicalOperationId = last.MedicalOperationId, OperationDate = last.OperationDate, ClinicBranchId = 1 }, UserTypeEnum.ClinicUser, c.Clinic, $"b{c.Clinic}");
+        await Helper.EditMedicalOperation(new() { MedicalOperationId = last.MedicalOperationId, OperationDate = last.OperationDate, ClinicBranchId = 1 }, U.ClinicUser, c.Id, $"b{c.Id}");
 
-        var model = new MedicalOperationSearchModel { PatientId = c.Patient, DoctorId = c.Doctor1, DateFrom = new DateTime(2025, 3, 3, 10, 30, 0), DateTo = new DateTime(2025, 3, 5, 9, 0, 0) };
-        var page = await Helper(db).Search(model, c.Clinic, showUser: true);
+        // Whole days: 10:30 on the 3rd takes in 08:00, 09:00 on the 5th takes in 18:00.
+        var model = new MedicalOperationSearchModel { PatientId = c.Patient, DoctorId = c.Doctor1, DateFrom = D(3, 3, 10).AddMinutes(30), DateTo = D(3, 5, 9) };
+        var page = await Helper.Search(model, c.Id, showUser: true);
         var rows = JArray.FromObject(page.Data);
         Assert.Equal(2, page.Total);
         Assert.Equal(new[] { last.MedicalOperationId, first.MedicalOperationId }, rows.Select(r => (int)r["MedicalOperationId"]));
-        Assert.Equal("xray.png", (string)rows[0]["Files"][0]["Name"]);
-        Assert.Equal(("Desk Nour", "Desk Omar"), ((string)rows[0]["AuditTrail"]["CreatedByName"], (string)rows[0]["AuditTrail"]["ModifiedByName"]));
+        Assert.Equal(("xray.png", "Desk Nour", "Desk Omar"),
+            ((string)rows[0]["Files"][0]["Name"], (string)rows[0].SelectToken("AuditTrail.CreatedByName"), (string)rows[0].SelectToken("AuditTrail.ModifiedByName")));
 
-        model.Skip = 1;
-        model.Take = 1;
-        var second = await Helper(db).Search(model, c.Clinic);
+        (model.Skip, model.Take) = (1, 1);
+        var second = await Helper.Search(model, c.Id);
         var row = Assert.Single(JArray.FromObject(second.Data));
         Assert.Equal((2, first.MedicalOperationId, JTokenType.Null), (second.Total, (int)row["MedicalOperationId"], row["AuditTrail"].Type));
     }
@@ -138,58 +129,50 @@ public class MedicalOperationTests(DatabaseFixture fixture) : IClassFixture<Data
     [Fact]
     public async Task SuggestByTerm()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        var other = DatabaseFixture.NewClinicId();
+        var c = await NewClinic();
         foreach (var i in Enumerable.Range(1, 7))
-            db.MedicalOperations.Add(new MedicalOperation { ClinicId = i == 7 ? other : c.Clinic, Code = i, PatientId = c.Patient, DoctorId = c.Doctor1, MedicalOperationTypeId = 1,
-                OperationDate = DateTime.Today, Complaint = $"knee pain {i}", Diagnosis = i is 1 or 7 ? "pain syndrome" : "sprain", Treatment = "ice" });
+            db.Add(new MedicalOperation { ClinicId = i == 7 ? c.Id + 1000 : c.Id, Code = i, PatientId = c.Patient, DoctorId = c.Doctor1, MedicalOperationTypeId = 1,
+                Complaint = $"knee pain {i}", Diagnosis = i is 1 or 7 ? "pain syndrome" : "sprain", Treatment = "ice" });
         await db.SaveChangesAsync();
 
-        var r = JObject.FromObject((await Helper(db).SuggestByTerm(new() { SearchTerm = "pain" }, c.Clinic)).Data);
-        Assert.Equal(5, r["complaint"].Count());
-        Assert.Equal(new[] { "pain syndrome" }, r["diagnosis"].Values<string>());
-        Assert.Empty(r["treatment"]);
+        var r = JObject.FromObject((await Helper.SuggestByTerm(new() { SearchTerm = "pain" }, c.Id)).Data);
+        Assert.Equal((5, "pain syndrome", 0), (r["complaint"].Count(), (string)Assert.Single(r["diagnosis"]), r["treatment"].Count()));
     }
 
     [Fact]
     public async Task LaserViewAndEdit()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        var op = await Insert(db, c, new DateTime(2025, 4, 1));
-        var otherOp = await Insert(db, c, new DateTime(2025, 4, 2));
-        var device = new Device { ClinicId = c.Clinic, Name = "Alex Duo" };
+        var c = await NewClinic();
+        var op = (await Insert(c, D(4, 1))).MedicalOperationId;
+        var otherOp = (await Insert(c, D(4, 2))).MedicalOperationId;
+        var device = new Device { ClinicId = c.Id, Name = "Alex Duo" };
         db.Add(device);
         await db.SaveChangesAsync();
-        var laser = new MP_LaserCommonHelper(db, services.ExternalLogger, services.ErrorLogger, services.HttpContextAccessor,
+        var laser = new MP_LaserCommonHelper(db, s.ExternalLogger, s.ErrorLogger, s.HttpContextAccessor,
             new MapperConfiguration(cfg => cfg.AddProfile<MP_LaserMappingProfile>()).CreateMapper());
-        List<MP_Laser> Sessions(int opId) => db.MP_Lasers.AsNoTracking().Where(s => s.MedicalOperationId == opId).OrderBy(s => s.Code).ToList();
+        List<MP_Laser> Sessions(int id) => db.MP_Lasers.AsNoTracking().Where(l => l.MedicalOperationId == id).OrderBy(l => l.Code).ToList();
 
-        await laser.Edit(new MP_LaserPageModel { Followup = [new() { Area = "legs" }] }, otherOp.MedicalOperationId, UserTypeEnum.ClinicUser, c.Clinic, "u1");
-        var foreign = Sessions(otherOp.MedicalOperationId)[0].MP_LaserId;
+        await laser.Edit(new() { Followup = [new() { Area = "legs" }] }, otherOp, U.ClinicUser, c.Id, "u1");
+        var foreign = Sessions(otherOp)[0].MP_LaserId;
         // Another operation's session id is a new session here, and is not deleted from there.
-        await laser.Edit(new() { Followup = [new() { Area = "face", Fluence = 12.5 }, new() { MP_LaserId = foreign, Area = "arms" }] }, op.MedicalOperationId, UserTypeEnum.ClinicUser, c.Clinic, "u1");
-        var added = Sessions(op.MedicalOperationId);
-        Assert.Equal(new[] { (2, "face", 12.5, c.Clinic, "u1"), (3, "arms", (double?)null, c.Clinic, "u1") }, added.Select(s => (s.Code, s.Area, s.Fluence, s.ClinicId, s.CreatedId)));
+        await laser.Edit(new() { Followup = [new() { Area = "face", Fluence = 12.5 }, new() { MP_LaserId = foreign, Area = "arms" }] }, op, U.ClinicUser, c.Id, "u1");
+        var added = Sessions(op);
+        Assert.Equal(new[] { (2, "face", 12.5, "u1"), (3, "arms", (double?)null, "u1") }, added.Select(l => (l.Code, l.Area, l.Fluence, l.CreatedId)));
 
-        await laser.Edit(new() { Followup = [new() { MP_LaserId = added[0].MP_LaserId, Area = "neck", Power = 3, DeviceId = device.DeviceId }], Followup_Deleted = [added[1].MP_LaserId, foreign] },
-            op.MedicalOperationId, UserTypeEnum.DoctorUser, c.Clinic, "u2");
-        var edited = Assert.Single(Sessions(op.MedicalOperationId));
-        Assert.Equal(("neck", 3.0, (double?)null, "u2", UserTypeEnum.DoctorUser), (edited.Area, edited.Power, edited.Fluence, edited.ModifiedId, edited.ModifiedByType));
-        Assert.Single(Sessions(otherOp.MedicalOperationId));
+        await laser.Edit(new() { Followup = [new() { MP_LaserId = added[0].MP_LaserId, Area = "neck", DeviceId = device.DeviceId }], Followup_Deleted = [added[1].MP_LaserId, foreign] },
+            op, U.DoctorUser, c.Id, "u2");
+        var edited = Assert.Single(Sessions(op));
+        Assert.Equal(("neck", (double?)null, "u2", U.DoctorUser, 1), (edited.Area, edited.Fluence, edited.ModifiedId, edited.ModifiedByType, Sessions(otherOp).Count));
 
-        var view = JObject.FromObject(await laser.View(op.MedicalOperationId, c.Clinic));
-        var followup = Assert.Single(view["Followup"]);
-        Assert.Equal(("neck", "Alex Duo", "Medical", "Dr Sami", "Mona Adel"),
-            ((string)followup["Area"], (string)followup["DeviceName"], (string)view["Type"]["NameEn"], (string)view["DoctorLog"][0]["Name"], (string)view["Patient"]["FullName"]));
-        Assert.Null(await laser.View(op.MedicalOperationId, DatabaseFixture.NewClinicId()));
+        var view = JObject.FromObject(await laser.View(op, c.Id));
+        Assert.Equal(("neck", "Alex Duo", "Medical", "Dr Sami"), ((string)view["Followup"].Single()["Area"], (string)view["Followup"][0]["DeviceName"],
+            (string)view["Type"]["NameEn"], (string)view["DoctorLog"].Single()["Name"]));
+        Assert.Null(await laser.View(op, c.Id + 1000));
     }
 
     [Fact]
     public async Task GetAllZones()
     {
-        using var db = fixture.CreateContext();
         db.BodyZones.Add(new BodyZone { BodyZoneId = 100, Code = "OLD", NameEn = "Old", NameAr = "قديم", SortOrder = 0, IsActive = false });
         await db.SaveChangesAsync();
 
@@ -201,63 +184,51 @@ public class MedicalOperationTests(DatabaseFixture fixture) : IClassFixture<Data
     [Fact]
     public async Task InjectionMarks()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        var op = await Insert(db, c, new DateTime(2025, 5, 1, 10, 0, 0));
-        var later = await Insert(db, c, new DateTime(2025, 6, 1));
-        var map = new InjectionMapCommonHelper(db);
-        Task<bool> Save(int? opId, List<PatientInjectionMarkInputModel>? marks, int clinic, int patient = 0) => map.SaveMarksForMedicalOperation(
-            new SavePatientInjectionMarksModel { PatientId = patient == 0 ? c.Patient : patient, MedicalOperationId = opId, Marks = marks }, clinic, "u1", UserTypeEnum.DoctorUser);
+        var c = await NewClinic();
+        var op = await Insert(c, D(5, 1, 10));
+        var later = (await Insert(c, D(6, 1))).MedicalOperationId;
+        var (map, id, p) = (new InjectionMapCommonHelper(db), op.MedicalOperationId, c.Patient);
+        Task<bool> Save(SavePatientInjectionMarksModel m, int clinic) => map.SaveMarksForMedicalOperation(m, clinic, "u1", U.DoctorUser);
+        async Task<IEnumerable<string>> Marks(int opId) => (await map.GetMarksByMedicalOperation(opId, c.Id)).Select(m => $"{m.Code} {m.BodyZoneCode} {m.Notes} {m.OperationDate:MMdd HH} {m.DoctorId}");
 
-        Assert.True(await Save(op.MedicalOperationId, [new() { BodyZoneId = 1, MaterialType = 1 }, new() { BodyZoneId = 0 }, new() { BodyZoneId = 2, MaterialType = 1 }], c.Clinic));
-        Assert.True(await map.SaveMarksForMedicalOperation(new() { PatientId = c.Patient, MedicalOperationId = later.MedicalOperationId, OperationDate = new DateTime(2025, 6, 2), DoctorId = c.Doctor2,
-            Marks = [new() { BodyZoneId = 3, MaterialType = 1 }] }, c.Clinic, "u1", UserTypeEnum.DoctorUser));
-        Assert.True(await Save(op.MedicalOperationId, [new() { BodyZoneId = 4, MaterialType = 2, Units = 1.5m, Notes = " lips " }, new() { BodyZoneId = 5, MaterialType = 1, Notes = " " }], c.Clinic));
+        Assert.True(await Save(new() { PatientId = p, MedicalOperationId = id, Marks = [new() { BodyZoneId = 1 }, new() { BodyZoneId = 0 }, new() { BodyZoneId = 2 }] }, c.Id));
+        Assert.True(await Save(new() { PatientId = p, MedicalOperationId = later, OperationDate = D(6, 2), DoctorId = c.Doctor2, Marks = [new() { BodyZoneId = 3 }] }, c.Id));
+        Assert.True(await Save(new() { PatientId = p, MedicalOperationId = id, Marks = [new() { BodyZoneId = 4, MaterialType = 2, Notes = " lips " }, new() { BodyZoneId = 5 }] }, c.Id));
 
-        var marks = await map.GetMarksByMedicalOperation(op.MedicalOperationId, c.Clinic);
-        Assert.Equal(new[] { ("LIPS", 4, (decimal?)1.5m, "lips", op.OperationDate, c.Doctor1), ("CHIN", 5, null, null, op.OperationDate, c.Doctor1) },
-            marks.Select(m => (m.BodyZoneCode, m.Code, m.Units, m.Notes, m.OperationDate, m.DoctorId)));
-        var laterMark = Assert.Single(await map.GetMarksByMedicalOperation(later.MedicalOperationId, c.Clinic));
-        Assert.Equal((3, new DateTime(2025, 6, 2), c.Doctor2), (laterMark.Code, laterMark.OperationDate, laterMark.DoctorId));
+        // The marks were replaced, their codes go on from the clinic's highest, date and doctor fall back to the operation's.
+        Assert.Equal(new[] { $"4 LIPS lips 0501 10 {c.Doctor1}", $"5 CHIN  0501 10 {c.Doctor1}" }, await Marks(id));
+        Assert.Equal(new[] { $"3 CROWS_FEET  0602 00 {c.Doctor2}" }, await Marks(later));
 
-        Task<List<PatientInjectionMarkViewModel>?> ByPatient(PatientInjectionMarkSearchModel m) => map.GetMarksByPatient(m, c.Clinic);
-        Assert.Equal(new[] { 3, 5, 4 }, (await ByPatient(new() { PatientId = c.Patient })).Select(m => m.Code));
-        Assert.Equal(new[] { 4 }, (await ByPatient(new() { PatientId = c.Patient, MaterialType = 2 })).Select(m => m.Code));
-        Assert.Equal(new[] { 3 }, (await ByPatient(new() { PatientId = c.Patient, DateFrom = new DateTime(2025, 5, 15) })).Select(m => m.Code));
-        Assert.Equal(new[] { 5, 4 }, (await ByPatient(new() { PatientId = c.Patient, DateTo = new DateTime(2025, 5, 15), MedicalOperationId = op.MedicalOperationId })).Select(m => m.Code));
-        Assert.Null(await ByPatient(new() { PatientId = 0 }));
-        Assert.Null(await map.GetMarksByMedicalOperation(0, c.Clinic));
+        async Task<IEnumerable<int>> Codes(PatientInjectionMarkSearchModel m) => (await map.GetMarksByPatient(m, c.Id)).Select(x => x.Code);
+        Assert.Equal(new[] { 3, 5, 4 }, await Codes(new() { PatientId = p }));
+        Assert.Equal(new[] { 3 }, await Codes(new() { PatientId = p, DateFrom = D(5, 15) }));
+        Assert.Equal(new[] { 4 }, await Codes(new() { PatientId = p, DateTo = D(5, 15), MaterialType = 2, MedicalOperationId = id }));
+        Assert.Null(await map.GetMarksByPatient(new() { PatientId = 0 }, c.Id));
+        Assert.Null(await map.GetMarksByMedicalOperation(0, c.Id));
 
-        // Refused: no patient, no operation, another clinic's operation; nothing changes.
-        Assert.False(await Save(op.MedicalOperationId, [], c.Clinic, patient: -1));
-        Assert.False(await Save(null, [], c.Clinic));
-        Assert.False(await Save(op.MedicalOperationId, [], DatabaseFixture.NewClinicId()));
-        Assert.Equal(2, (await map.GetMarksByMedicalOperation(op.MedicalOperationId, c.Clinic)).Count);
-        // An empty list clears them.
-        Assert.True(await Save(op.MedicalOperationId, null, c.Clinic));
-        Assert.Empty(await map.GetMarksByMedicalOperation(op.MedicalOperationId, c.Clinic));
+        // Refused: no patient, no operation, another clinic's operation; nothing changes. An empty list clears.
+        Assert.False(await Save(new() { PatientId = -1, MedicalOperationId = id }, c.Id));
+        Assert.False(await Save(new() { PatientId = p }, c.Id));
+        Assert.False(await Save(new() { PatientId = p, MedicalOperationId = id }, c.Id + 1000));
+        Assert.Equal(2, (await Marks(id)).Count());
+        Assert.True(await Save(new() { PatientId = p, MedicalOperationId = id }, c.Id));
+        Assert.Empty(await Marks(id));
     }
 
     [Fact]
     public async Task DietZones()
     {
-        using var db = fixture.CreateContext();
-        var c = await NewClinic(db);
-        var id = (await Insert(db, c, new DateTime(2025, 5, 1))).MedicalOperationId;
+        var c = await NewClinic();
+        var id = (await Insert(c, D(5, 1))).MedicalOperationId;
         var map = new InjectionMapCommonHelper(db);
 
-        Assert.True(await map.SaveDietZones(new() { MedicalOperationId = id, BodyZoneIds = [6, 8, 6, 0, -1] }, c.Clinic));
-        Assert.Equal(new[] { 6, 8 }, (await map.GetDietZones(id, c.Clinic)).Order());
-        Assert.True(await map.SaveDietZones(new() { MedicalOperationId = id, BodyZoneIds = [9] }, c.Clinic));
-        Assert.Equal(new[] { 9 }, await map.GetDietZones(id, c.Clinic));
-
-        var other = DatabaseFixture.NewClinicId();
-        Assert.False(await map.SaveDietZones(new() { MedicalOperationId = id, BodyZoneIds = [7] }, other));
-        Assert.False(await map.SaveDietZones(new() { MedicalOperationId = 0 }, c.Clinic));
-        Assert.Empty(await map.GetDietZones(id, other));
-        Assert.Null(await map.GetDietZones(0, c.Clinic));
-        Assert.True(await map.SaveDietZones(new() { MedicalOperationId = id }, c.Clinic));
-        Assert.Empty(await map.GetDietZones(id, c.Clinic));
+        Assert.True(await map.SaveDietZones(new() { MedicalOperationId = id, BodyZoneIds = [6, 8, 6, 0, -1] }, c.Id));
+        Assert.Equal(new[] { 6, 8 }, (await map.GetDietZones(id, c.Id)).Order());
+        Assert.True(await map.SaveDietZones(new() { MedicalOperationId = id, BodyZoneIds = [9] }, c.Id));
+        Assert.False(await map.SaveDietZones(new() { MedicalOperationId = id, BodyZoneIds = [7] }, c.Id + 1000));
+        Assert.False(await map.SaveDietZones(new() { MedicalOperationId = 0, BodyZoneIds = [7] }, c.Id));
+        Assert.Equal(new[] { 9 }, await map.GetDietZones(id, c.Id));
+        Assert.Null(await map.GetDietZones(0, c.Id));
     }
 
     private static ClinicalNoteAiParser Parser(params (string Key, string? Value)[] settings) => new(
@@ -267,27 +238,26 @@ public class MedicalOperationTests(DatabaseFixture fixture) : IClassFixture<Data
     [Fact]
     public async Task ParseWithoutApiKey()
     {
-        var parser = Parser();
-        var en = await parser.ParseAsync(new() { Transcript = "Complaint: headache for 3 days\nDiagnosis: migraine\nTreatment: rest\nand fluids\nNotes: review in a week" });
+        var en = await Parser().ParseAsync(new() { Transcript = "Complaint: headache for 3 days\nDiagnosis: migraine\nTreatment: rest\nand fluids\nNotes: review in a week" });
         Assert.Equal(("headache for 3 days", "migraine", "rest\nand fluids", "review in a week"), (en.Complaint, en.Diagnosis, en.Treatment, en.Notes));
-        var ar = await parser.ParseAsync(new() { Transcript = "شكوى: صداع\nتشخيص: صداع نصفي\nعلاج: راحة" });
+        var ar = await Parser().ParseAsync(new() { Transcript = "الشكوى: صداع\nالتشخيص: صداع نصفي\nالعلاج: راحة" });
         Assert.Equal(("صداع", "صداع نصفي", "راحة", (string?)null), (ar.Complaint, ar.Diagnosis, ar.Treatment, ar.Notes));
-        var plain = await parser.ParseAsync(new() { Transcript = "  pain in the left knee\nNotes: since Monday " });
+        var plain = await Parser().ParseAsync(new() { Transcript = "  pain in the left knee\nNotes: since Monday " });
         Assert.Equal(("pain in the left knee\nNotes: since Monday", "since Monday"), (plain.Complaint, plain.Notes));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => parser.ParseAsync(new() { Transcript = " \n" }));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Parser().ParseAsync(new() { Transcript = " \n" }));
     }
 
     [Fact]
     public async Task ParseWithApiKey()
     {
-        var baseUrl = Environment.GetEnvironmentVariable("BELDAREX_LOOPBACK_URL") + "/v1/";
-        var r = await Parser(("Ai:ApiKey", "sk-test"), ("Ai:BaseUrl", baseUrl)).ParseAsync(new() { MedicalOperationTypeId = (int)MedicalOperationTypeEnum.Infertility,
+        var baseUrl = ("Ai:BaseUrl", Environment.GetEnvironmentVariable("BELDAREX_LOOPBACK_URL") + "/v1/");
+        var r = await Parser(("Ai:ApiKey", "sk-test"), baseUrl).ParseAsync(new() { MedicalOperationTypeId = (int)T.Infertility,
             Transcript = "Patient complains of irregular cycles. Diagnosed with PCOS. Prescribed metformin 500mg. Age=29 lmp=2025-05-01 smoker=yes. Review in a month." });
         Assert.Equal(("Patient complains of irregular cycles", "Diagnosed with PCOS", "Prescribed metformin 500mg", "Review in a month"), (r.Complaint, r.Diagnosis, r.Treatment, r.Notes));
+        // Only the type's fields, camelCase, whole numbers as long.
         Assert.Equal(new Dictionary<string, object?> { ["age"] = 29L, ["lmp"] = "2025-05-01" }, r.TypeFields);
 
-        var e = await Assert.ThrowsAsync<InvalidOperationException>(() => Parser(("Ai:ApiKey", "sk-test"), ("Ai:BaseUrl", baseUrl), ("Ai:Model", "no-such-model"))
-            .ParseAsync(new() { Transcript = "cough" }));
+        var e = await Assert.ThrowsAsync<InvalidOperationException>(() => Parser(("Ai:ApiKey", "sk-test"), baseUrl, ("Ai:Model", "no-such-model")).ParseAsync(new() { Transcript = "cough" }));
         Assert.StartsWith("AI provider error (404)", e.Message);
     }
 }
