@@ -84,7 +84,10 @@ namespace BeldaRex.MedicalOperationSection
                 await MedicalOperationDoctorLog(data.DoctorId, data.MedicalOperationId, userType, clinicId, userId);
 
             if (model.ClinicBranchId != data.ClinicBranchId)
+            {
+                data.ClinicBranchId = model.ClinicBranchId;
                 await MedicalOperationClinicBranchLog(data.ClinicBranchId, data.MedicalOperationId, userType, clinicId, userId);
+            }
 
             await db.SaveChangesAsync();
 
@@ -210,7 +213,7 @@ namespace BeldaRex.MedicalOperationSection
                     s.CreatedByType,
                     s.ModifiedByType,
                     s.CreatedDate,
-                    CreatedByName = s.CreatedByType == UserTypeEnum.Clinic && s.CreatedId != null ? userDict.GetValueOrDefault(s.CreatedId).Name : null,
+                    CreatedByName = s.CreatedByType == UserTypeEnum.ClinicUser && s.CreatedId != null ? userDict.GetValueOrDefault(s.CreatedId).Name : null,
                     s.ModifiedDate,
                     ModifiedByName = s.ModifiedId != null ? userDict.GetValueOrDefault(s.ModifiedId).Name : null
                 }
@@ -293,7 +296,7 @@ namespace BeldaRex.MedicalOperationSection
                 CreatedByType = userType,
                 CreatedDate = DateTime.UtcNow,
                 ClinicId = clinicId,
-                Code = await NextCode<MedicalOperationDoctorLog>(clinicId),
+                Code = await NextCode<MedicalOperationClinicBranchLog>(clinicId),
                 MedicalOperationId = medicalOperationId,
                 CreatedId = userId,
             });

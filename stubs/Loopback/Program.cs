@@ -4,4 +4,5 @@
 var app = WebApplication.CreateBuilder(args).Build();
 GatewayRoutes.Map(app);
 StorageRoutes.Map(app);
+AiRoutes.Map(app);
 app.Run();
