@@ -141,7 +141,7 @@ namespace BeldaRex.BookingSection
                 {
                     // Rows are matched by Id, so a booking returned by several queries appears
                     // once, in the position where it was first added.
-                    if (!allRawBookings.Any(x => x.Id == b.Id)) allRawBookings.Add(b);
+                    if (!allRawBookings.Any(x => x.BookingId == b.BookingId)) allRawBookings.Add(b);
                 }
             }
 
@@ -151,17 +151,17 @@ namespace BeldaRex.BookingSection
                 {
                     // This uses the same Id check, so a waiting-payment row already taken from an
                     // earlier query is skipped.
-                    if (!allRawBookings.Any(x => x.Id == b.Id)) allRawBookings.Add(b);
+                    if (!allRawBookings.Any(x => x.BookingId == b.BookingId)) allRawBookings.Add(b);
                 }
             }
 
             // Fetch booking IDs that already have a BookingAction
-            var allBookingIds = allRawBookings.Select(b => b.Id).Distinct().ToList();
+            var allBookingIds = allRawBookings.Select(b => b.BookingId).Distinct().ToList();
             // An empty page skips the database round trip. Otherwise the Contains becomes a single
             // IN query over the page's ids.
             var actionedBookingIds = allBookingIds.Count == 0
                 ? new HashSet<int>()
-                : (await this._dbContext.Set<DraleTecModel.BookingSection.BookingAction>()
+                : (await this.db.Set<DraleTecModel.BookingSection.BookingAction>()
                     .Where(x => allBookingIds.Contains(x.BookingId))
                     .Select(x => x.BookingId)
                     .Distinct()
@@ -169,18 +169,18 @@ namespace BeldaRex.BookingSection
 
             // Map raw bookings to view models, preserving the actioned flag.
             var viewBookings = allRawBookings
-                .Select(b => new BookingViewModel(b, actionedBookingIds.Contains(b.Id)))
+                .Select(b => new BookingViewModel(b, actionedBookingIds.Contains(b.BookingId)))
                 .ToList();
 
             // Attach existing booking status logs to the mapped view models
-            var bookingIds = allRawBookings.Select(b => b.Id).Distinct().ToList();
+            var bookingIds = allRawBookings.Select(b => b.BookingId).Distinct().ToList();
             // The list starts empty so the loop below still works when there are no bookings.
             List<DraleTecCore.Models.BookingSection.BookingStatusLogViewModel> logsList = new();
 
             if (bookingIds.Any())
             {
                 // A null LogId is stored as 0, which the merge below reads as no log id.
-                logsList = await this._dbContext.Set<DraleTecModel.BookingSection.BookingStatusLog>()
+                logsList = await this.db.Set<DraleTecModel.BookingSection.BookingStatusLog>()
                     .Where(l => bookingIds.Contains(l.BookingId))
                     .Select(l => new DraleTecCore.Models.BookingSection.BookingStatusLogViewModel {
                         BookingId = l.BookingId,
@@ -221,7 +221,7 @@ namespace BeldaRex.BookingSection
             {
                 var inSessionIds = await baseQuery
                     .Where(x => x.DoctorStatus == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.InSession)
-                    .Select(x => (int?)x.Id)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 // Ids are selected as int? and then unwrapped, so the result holds only non-null
                 // values.
@@ -229,8 +229,8 @@ namespace BeldaRex.BookingSection
 
                 // Waiting here means Initial status with no doctor status.
                 var waitingIds = await baseQuery
-                    .Where(x => x.Status == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
-                    .Select(x => (int?)x.Id)
+                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
 
@@ -252,14 +252,14 @@ namespace BeldaRex.BookingSection
             if (waitingFilter && waitingPaymentFilter)
             {
                 var waitingIds = await baseQuery
-                    .Where(x => x.Status == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
-                    .Select(x => (int?)x.Id)
+                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
 
                 var waitingPaymentIds = await baseQuery
                     .Where(x => x.DoctorStatus == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.WaitingPayment)
-                    .Select(x => (int?)x.Id)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 // This set is keyed on the doctor status only, whatever the booking status is.
                 var waitingPaymentSet = waitingPaymentIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();

@@ -15,23 +15,23 @@ using Microsoft.Extensions.Options;
 
 namespace BeldaRex.BookingSection
 {
-    public class BookingCommonHelper : BaseCommonHelper, IBookingCommonHelper
+    public partial class BookingCommonHelper : BaseCommonHelper, IBookingCommonHelper
     {
         public async Task<List<object>> GetBookingDetailsbyClinicId(int ClinicId)
         {
-            return null;
+            return await GetBooking(db.Bookings.AsNoTracking().Where(b => b.ClinicId == ClinicId).OrderBy(b => b.Date).ThenBy(b => b.StartTime), null, false, true);
 
         }
         public async Task<SearchResponseViewModel> SearchPatientBookingDetailDoctorAsync(int clinicId, BookingSearchModel model, int? restrictedDoctorId = null)
         {
             var searchResponses = new SearchResponseViewModel();
-            IQueryable<Booking> query = _dbContext.Bookings.Where(b =>
+            IQueryable<Booking> query = db.Bookings.Where(b =>
                 ( !model.DoctorId.HasValue || b.DoctorId == model.DoctorId) &&
                 ( !model.TreatmentId.HasValue || b.TreatmentId == model.TreatmentId) &&
                 ( !model.BookingForPerson.HasValue || b.BookingForPerson == model.BookingForPerson) &&
-                ( string.IsNullOrWhiteSpace(model.KeyWord) || ((b.FirstName!=null? b.FirstName.Contains(model.KeyWord) : false) ||
-                (b.LastName != null ? b.LastName.Contains(model.KeyWord) : false) || (b.MobileNo != null ? b.MobileNo.Contains(model.KeyWord) : false)) ) &&
-                ( string.IsNullOrWhiteSpace(model.Status) || b.Status == model.Status ) );
+                ( string.IsNullOrWhiteSpace(model.KeyWord) || ((b.PatientName!=null? b.PatientName.Contains(model.KeyWord) : false) ||
+                (b.PatientPhone != null ? b.PatientPhone.Contains(model.KeyWord) : false)) ) &&
+                ( model.Status == null || model.Status.Count == 0 || model.Status.Contains(b.BookingStatusId) ) );
 
             if (restrictedDoctorId.HasValue)
             {
@@ -40,23 +40,23 @@ namespace BeldaRex.BookingSection
           
             int totalRecords = await query.CountAsync();
 
-            var results = await query.Skip(model.Skip).Take(model.PageSize).Select(b => new
+            var results = await query.Skip(model.Skip).Take(model.Take).Select(b => new
             {
-                b.Id,
-                b.BranchId,
-                b.AppointmnetDate,
+                Id = b.BookingId,
+                BranchId = b.ClinicBranchId,
+                AppointmnetDate = b.Date,
                 ImagePath =  b.ClinicPatientAppointment.FirstOrDefault() != null ? b.ClinicPatientAppointment.FirstOrDefault().GetImagePath : null,
                 NextAppointmentDate = b.BookingDetail.FirstOrDefault() != null ? b.BookingDetail.FirstOrDefault().AppointmnetDate.Value : (DateTime?)null,
-                b.Status,
+                Status = b.BookingStatusId,
                 TreatmentId = b.Treatment != null ? b.Treatment.Id : (int?)null,
                 TreatmentName = b.Treatment != null ? b.Treatment.Name : null,
                 b.DoctorId,
-                DoctorName = b.Doctor != null ? (b.Doctor.FirstName != null ? b.Doctor.FirstName + " " : "") + (b.Doctor.LastName != null ? b.Doctor.LastName : "") : null,
-                DoctorEncryptedUserId = b.Doctor != null ? CommonHelper.Encrypt(b.Doctor.CreatedById.ToString()) : null,
+                DoctorName = b.Doctor != null ? b.Doctor.Name : null,
+                DoctorEncryptedUserId = b.Doctor != null ? CommonHelper.Encrypt(b.Doctor.CreatedId) : null,
                 b.BookingForPerson,
-                FirstName = b.FirstName ??( b.ClinicPatientAppointment.FirstOrDefault() != null ? b.ClinicPatientAppointment.FirstOrDefault().PatientFirstName : null),
-                LastName = b.LastName ??( b.ClinicPatientAppointment.FirstOrDefault() != null ? b.ClinicPatientAppointment.FirstOrDefault().PatientLastName : null),
-                MobileNo = b.MobileNo ??( b.ClinicPatientAppointment.FirstOrDefault() != null ? b.ClinicPatientAppointment.FirstOrDefault().ContactNumber : null),
+                FirstName = b.PatientName ??( b.ClinicPatientAppointment.FirstOrDefault() != null ? b.ClinicPatientAppointment.FirstOrDefault().PatientFirstName : null),
+                LastName = b.PatientName != null ? null : ( b.ClinicPatientAppointment.FirstOrDefault() != null ? b.ClinicPatientAppointment.FirstOrDefault().PatientLastName : null),
+                MobileNo = b.PatientPhone ??( b.ClinicPatientAppointment.FirstOrDefault() != null ? b.ClinicPatientAppointment.FirstOrDefault().ContactNumber : null),
                 b.Email,
                 b.Country,
                 b.CountryCode,
@@ -93,8 +93,8 @@ namespace BeldaRex.BookingSection
                 list.Add(s);
             }
 
-            searchResponses.data = list;
-            searchResponses.RecordFiltered = totalRecords;
+            searchResponses.Data = list;
+            searchResponses.Total = totalRecords;
 
             return searchResponses;
         }

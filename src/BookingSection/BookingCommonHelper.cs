@@ -8,6 +8,7 @@ using DraleTecCore.Helpers;
 using System.Linq.Expressions;
 using Chronicle.Services;
 using Microsoft.AspNetCore.Http;
+using BookingStatusEnum = DraleTecCore.Enums.BookingEnum.BookingStatusEnum;
 
 namespace BeldaRex.BookingSection;
 

@@ -95,7 +95,7 @@ public class BookingAction
 
 public class Treatment
 {
-    public int TreatmentId { get; set; }
+    public int Id { get; set; }
     public string Name { get; set; } = null!;
 }
 

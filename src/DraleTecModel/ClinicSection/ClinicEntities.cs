@@ -28,7 +28,7 @@ public class ClinicRoom
     public int ClinicId { get; set; }
     public int Code { get; set; }
     public string Name { get; set; } = null!;
-    public int? ClinicBranchId { get; set; }
+    public int ClinicBranchId { get; set; }
     public ClinicBranch? ClinicBranch { get; set; }
 }
 
