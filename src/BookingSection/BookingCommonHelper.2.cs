@@ -21,6 +21,9 @@ namespace BeldaRex.BookingSection
             int clinicId,
             int? restrictedDoctorId = null)
         {
+            // A restricted doctor takes precedence over the client's DoctorId, as in Search.
+            model.DoctorId = restrictedDoctorId ?? model.DoctorId;
+
             // Null filters become empty lists so the Contains checks below never meet null. The
             // strict model then carries empty lists rather than null.
             var statuses = model.Status ?? new List<int>();
@@ -212,7 +215,7 @@ namespace BeldaRex.BookingSection
             // Computed before pagination so the key sets reflect the full filter:
             //   1. "In-Session Important" — bookings that are both in session and waiting.
             //   2. "Waiting Important" — bookings that are both waiting and waiting for payment.
-            var baseQuery = await buildSearchQueryAsync(model);
+            var baseQuery = await buildSearchQueryAsync(model, clinicId);
 
             // This stays empty unless the status filter below allows in-session bookings.
             var inSessionImportantIds = new HashSet<int>();
@@ -227,9 +230,9 @@ namespace BeldaRex.BookingSection
                 // values.
                 var inSessionSet = inSessionIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
 
-                // Waiting here means Initial status with no doctor status.
+                // Waiting here means Initial status, whatever the doctor status.
                 var waitingIds = await baseQuery
-                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
+                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial)
                     .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
@@ -252,7 +255,7 @@ namespace BeldaRex.BookingSection
             if (waitingFilter && waitingPaymentFilter)
             {
                 var waitingIds = await baseQuery
-                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
+                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial)
                     .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();

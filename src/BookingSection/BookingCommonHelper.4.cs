@@ -25,7 +25,7 @@ namespace BeldaRex.BookingSection
         public async Task<SearchResponseViewModel> SearchPatientBookingDetailDoctorAsync(int clinicId, BookingSearchModel model, int? restrictedDoctorId = null)
         {
             var searchResponses = new SearchResponseViewModel();
-            IQueryable<Booking> query = db.Bookings.Where(b =>
+            IQueryable<Booking> query = db.Bookings.Where(b => b.ClinicId == clinicId &&
                 ( !model.DoctorId.HasValue || b.DoctorId == model.DoctorId) &&
                 ( !model.TreatmentId.HasValue || b.TreatmentId == model.TreatmentId) &&
                 ( !model.BookingForPerson.HasValue || b.BookingForPerson == model.BookingForPerson) &&

@@ -136,9 +136,10 @@ public partial class BookingCommonHelper
     }
 
     /// <summary>
-    /// The queue's filters without the status lists, unpaged: the set the important ids are taken from.
+    /// The queue's filters of the clinic without the status lists, unpaged: the set the important ids
+    /// are taken from.
     /// </summary>
-    private Task<IQueryable<Booking>> buildSearchQueryAsync(BookingSearchModel model)
+    private Task<IQueryable<Booking>> buildSearchQueryAsync(BookingSearchModel model, int clinicId)
     {
         return BuildDoctorFilterQuery(new BookingSearchModel
         {
@@ -147,6 +148,6 @@ public partial class BookingCommonHelper
             BookingId = model.BookingId,
             ClinicRoomId = model.ClinicRoomId,
             ClinicBranchId = model.ClinicBranchId
-        }, 0);
+        }, clinicId);
     }
 }
