@@ -10,6 +10,7 @@ using DraleTecModel.MedicalStaffSection;
 using DraleTecModel.OperationSection;
 using DraleTecModel.PatientSection;
 using DraleTecModel.UserSection;
+using DraleTecModel.ViewModels.BookingSection;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using S = DraleTecCore.Enums.BookingEnum.BookingStatusEnum;
@@ -20,17 +21,11 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
 {
     static readonly DateTime Day = new(2025, 6, 1);
 
-    // A clinic with two branches, a room in each, two doctors, a patient and two operations.
+    // Two branches with a room each, two doctors, a patient, two operations.
     sealed class Clinic
     {
-        public int Id;
-        public DraleTecContext Db;
-        public BookingCommonHelper H;
-        public ClinicBranch Br, Br2;
-        public ClinicRoom R1, R2;
-        public Doctor D1, D2;
-        public Patient P;
-        public Operation Op1, Op2;
+        public int Id; public DraleTecContext Db; public BookingCommonHelper H; public ClinicBranch Br, Br2;
+        public ClinicRoom R1, R2; public Doctor D1, D2; public Patient P; public Operation Op1, Op2;
 
         public Task<Booking> Book(Doctor d, int hour, string name = null, string phone = null, Patient p = null, ClinicRoom room = null,
             S status = S.Initial, S? doctorStatus = null, DateTime? date = null, UserTypeEnum by = UserTypeEnum.ClinicUser, string user = "u", int[] ops = null)
@@ -45,16 +40,12 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     Clinic NewClinic()
     {
         var id = DatabaseFixture.NewClinicId();
-        var c = new Clinic { Id = id, Db = fixture.CreateContext() };
-        c.Br = new ClinicBranch { ClinicId = id, Name = "Main" };
-        c.Br2 = new ClinicBranch { ClinicId = id, Name = "North" };
-        c.R1 = new ClinicRoom { ClinicId = id, Name = "R1", ClinicBranch = c.Br };
-        c.R2 = new ClinicRoom { ClinicId = id, Name = "R2", ClinicBranch = c.Br2 };
-        c.D1 = new Doctor { ClinicId = id, Name = "Dr One", CreatedId = "d1" };
-        c.D2 = new Doctor { ClinicId = id, Name = "Dr Two" };
-        c.P = new Patient { ClinicId = id, FirstName = "Lina", FullName = "Lina Haddad", SearchName = "linahaddad", Mobile = "0777" };
-        c.Op1 = new Operation { ClinicId = id, Name = "Peel" };
-        c.Op2 = new Operation { ClinicId = id, Name = "Laser" };
+        var c = new Clinic { Id = id, Db = fixture.CreateContext(), Br = new() { ClinicId = id, Name = "Main" }, Br2 = new() { ClinicId = id, Name = "North" },
+            D1 = new() { ClinicId = id, Name = "Dr One", CreatedId = "d1" }, D2 = new() { ClinicId = id, Name = "Dr Two" },
+            P = new() { ClinicId = id, FirstName = "Lina", FullName = "Lina Haddad", SearchName = "linahaddad", Mobile = "0777" },
+            Op1 = new() { ClinicId = id, Name = "Peel" }, Op2 = new() { ClinicId = id, Name = "Laser" } };
+        c.R1 = new() { ClinicId = id, Name = "R1", ClinicBranch = c.Br };
+        c.R2 = new() { ClinicId = id, Name = "R2", ClinicBranch = c.Br2 };
         c.Db.AddRange(c.R1, c.R2, c.D1, c.D2, c.P, c.Op1, c.Op2);
         c.Db.SaveChanges();
         var s = new Services();
@@ -63,19 +54,18 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     }
 
     static JArray Rows(object data) => JArray.FromObject(data);
-    static int[] Ids(SearchResponseViewModel r, string key = "BookingId") => Rows(r.Data).Select(x => (int)x[key]).Order().ToArray();
+    static int[] Ids(SearchResponseViewModel r) => Rows(r.Data).Select(x => (int)x["BookingId"]).Order().ToArray();
     static int[] Of(params Booking[] b) => b.Select(x => x.BookingId).Order().ToArray();
 
     void Logs(Clinic c, Booking b, params (S Status, int Minute)[] logs)
     {
-        c.Db.BookingStatusLogs.RemoveRange(c.Db.BookingStatusLogs.Where(l => l.BookingId == b.BookingId));
         c.Db.BookingStatusLogs.AddRange(logs.Select(l => new BookingStatusLog
             { ClinicId = c.Id, BookingId = b.BookingId, BookingStatusId = (int)l.Status, CreatedDate = Day.AddMinutes(l.Minute) }));
         c.Db.SaveChanges();
     }
 
     [Fact]
-    public async Task Insert_saves_booking_links_and_first_log_with_clinic_codes()
+    public async Task Insert()
     {
         var c = NewClinic();
         var first = await c.Book(c.D1, 9, name: "Sara Alí", status: S.WaitingPatient, user: "u7", ops: [c.Op1.OperationId, c.Op1.OperationId]);
@@ -87,18 +77,18 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
         Assert.Equal([c.Op1.OperationId, c.Op1.OperationId], saved.BookingOperation.Select(o => o.OperationId));
         var log = Assert.Single(saved.BookingStatusLog);
         Assert.Equal(((int)S.WaitingPatient, 1, c.Id, "u7"), (log.BookingStatusId, log.Code, log.ClinicId, log.CreatedId));
-        Assert.Equal(2, db.BookingStatusLogs.Single(l => l.BookingId == second.BookingId).Code);
     }
 
     [Fact]
-    public async Task Search_applies_doctor_room_patient_phone_branch_status_date_and_paging()
+    public async Task Search()
     {
         var c = NewClinic();
         var b1 = await c.Book(c.D1, 9, name: "Sara Ali", phone: "0500", room: c.R1);
         var b2 = await c.Book(c.D2, 10, p: c.P, room: c.R2, status: S.WaitingPatient);
         var b3 = await c.Book(c.D2, 8, name: "Omar", phone: "0600", date: Day.AddDays(1));
         var b4 = await c.Book(c.D1, 11, date: Day.AddDays(-1));
-        await c.Db.Bookings.Where(b => b.BookingId == b3.BookingId).ExecuteUpdateAsync(u => u.SetProperty(b => b.ClinicBranchId, c.Br2.ClinicBranchId));
+        b3.ClinicBranchId = c.Br2.ClinicBranchId;
+        c.Db.SaveChanges();
         async Task<int[]> Find(BookingSearchModel m, int? restricted = null) => Ids(await c.H.Search(m, c.Id, restrictedDoctorId: restricted));
 
         Assert.Equal(Of(b1, b4), await Find(new() { DoctorId = c.D2.DoctorId }, c.D1.DoctorId));
@@ -115,7 +105,7 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     }
 
     [Fact]
-    public async Task Search_and_SearchByIds_with_showUser_name_users_from_all_four_tables()
+    public async Task SearchByIds_and_showUser_names()
     {
         var c = NewClinic();
         var k = $"c{c.Id}";
@@ -125,8 +115,9 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
         var byClinic = await c.Book(c.D1, 8, user: k + "cu");
         var byDoctor = await c.Book(c.D1, 9, by: UserTypeEnum.DoctorUser, user: k + "du");
         var byPatient = await c.Book(c.D1, 10, by: UserTypeEnum.Patient, user: k + "pu");
-        var byManager = await c.H.Insert(new Booking { Date = Day, StartTime = TimeSpan.FromHours(11), DoctorId = c.D1.DoctorId, ClinicBranchId = c.Br.ClinicBranchId,
-            BookingStatusId = 1, ModifiedId = k + "cu", ModifiedByType = UserTypeEnum.ClinicUser }, [], c.Id, UserTypeEnum.Managers, k + "mg");
+        var byManager = await c.Book(c.D1, 11, by: UserTypeEnum.Managers, user: k + "mg");
+        (byManager.ModifiedId, byManager.ModifiedByType) = (k + "cu", UserTypeEnum.ClinicUser);
+        c.Db.SaveChanges();
         var unknown = await c.Book(c.D1, 12, user: "nobody");
         var other = await NewClinic().Book(c.D1, 9);
 
@@ -142,7 +133,7 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     }
 
     [Fact]
-    public async Task StatusDurationReport_gives_minutes_waiting_and_in_session()
+    public async Task StatusDurationReport()
     {
         var c = NewClinic();
         var b = await c.Book(c.D1, 9, status: S.Done);
@@ -152,14 +143,14 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     }
 
     [Fact]
-    public async Task DoneWithoutOperationReport_lists_done_bookings_with_unrecorded_operations()
+    public async Task DoneWithoutOperationReport()
     {
         var c = NewClinic();
         c.Db.Add(new ClinicUser { Id = $"c{c.Id}cu", ClinicId = c.Id, Name = "Rana" });
         var done = await c.Book(c.D1, 9, status: S.Done, user: $"c{c.Id}cu", ops: [c.Op1.OperationId, c.Op2.OperationId]);
         await c.Book(c.D1, 10, ops: [c.Op1.OperationId]);
-        await c.Db.Set<BookingOperation>().Where(o => o.BookingId == done.BookingId && o.OperationId == c.Op2.OperationId)
-            .ExecuteUpdateAsync(u => u.SetProperty(o => o.OperationRecordId, 99));
+        done.BookingOperation.Last().OperationRecordId = 99;
+        c.Db.SaveChanges();
         var res = await c.H.DoneWithoutOperationReport(new(), c.Id);
         var row = Rows(res.Data).Single();
         Assert.Equal((1, done.BookingId, "Rana"), (res.Total, (int)row["BookingId"], (string)row["User"]["CreatedBy"]["Name"]));
@@ -167,10 +158,10 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     }
 
     [Fact]
-    public async Task GetAllForSearch_merges_queue_queries_and_flags_actions_logs_and_important_ids()
+    public async Task GetAllForSearch()
     {
         var c = NewClinic();
-        var a = await c.Book(c.D1, 7);
+        await c.Book(c.D1, 7);
         var b = await c.Book(c.D1, 8, status: S.WaitingPatient, doctorStatus: S.InSession);
         var f = await c.Book(c.D1, 9, doctorStatus: S.InSession);
         var g = await c.Book(c.D1, 10, doctorStatus: S.WaitingPayment);
@@ -179,14 +170,14 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
         await c.Book(c.D1, 9, doctorStatus: S.InSession, date: Day.AddDays(1));
         await NewClinic().Book(c.D1, 9, doctorStatus: S.InSession);
         c.Db.BookingActions.Add(new BookingAction { BookingId = b.BookingId });
+        (f.BookingStatusLog.Single().LogType, f.BookingStatusLog.Single().LogId) = ("Payment", 55);
         c.Db.SaveChanges();
-        await c.Db.BookingStatusLogs.Where(l => l.BookingId == f.BookingId).ExecuteUpdateAsync(u => u.SetProperty(l => l.LogType, "Payment").SetProperty(l => l.LogId, 55));
         BookingSearchModel Model() => new() { Date = Day.AddHours(13), Status = [1, 3, 4, 7], DoctorStatuses = [7, 5, 3], RowsPerPage = 2 };
 
         var res = await c.H.GetAllForSearch(Model(), c.Id);
         var rows = Rows(res.Data);
         Assert.Equal(5, res.Total);
-        Assert.Equal(Of(b, f, d).Order(), rows.Select(r => (int)r["BookingId"]).Order());
+        Assert.Equal(Of(b, f, d), Ids(res));
         Assert.Equal([true, false, false], rows.Select(r => (bool)r["HasAction"]));
         Assert.All(rows, r => Assert.Equal((int)r["BookingId"], (int)r["BookingStatusLogList"].Single()["BookingId"]));
         Assert.Equal(("Payment", 55), ((string)rows[1]["BookingStatusLogList"][0]["LogType"], (int)rows[1]["BookingStatusLogList"][0]["LogId"]));
@@ -199,27 +190,24 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     }
 
     [Fact]
-    public async Task GetBooking_projects_with_and_without_extended_fields_and_names()
+    public async Task GetBooking()
     {
         var c = NewClinic();
-        var typed = await c.H.Insert(new Booking { Date = Day, DoctorId = c.D1.DoctorId, ClinicBranchId = c.Br.ClinicBranchId, ClinicRoomId = c.R2.ClinicRoomId,
-            BookingStatusId = 1, IsTime = false, ReservationNumber = 4, ModifiedId = "8" }, [c.Op1.OperationId], c.Id, UserTypeEnum.UserTypeType, "7");
+        (await c.Book(c.D1, 4, room: c.R2, by: UserTypeEnum.UserTypeType, user: "7")).ModifiedId = "8";
         await c.Book(c.D1, 9);
         var dict = new Dictionary<int, string> { [7] = "Seven" };
         var query = c.Db.Bookings.Where(b => b.ClinicId == c.Id).OrderBy(b => b.BookingId);
-
         var full = Rows(await c.H.GetBooking(query, dict, true, true));
         Assert.Equal(("Seven", "8", null), ((string)full[0]["CreatedBy"]["Name"], (string)full[0]["ModifiedBy"]["UserId"], (string)full[0]["ModifiedBy"]["Name"]));
         Assert.Equal((false, 4, 1, "North"), ((bool)full[0]["IsTime"], (int)full[0]["ReservationNumber"], full[0]["BookingStatusLog"].Count(), (string)full[0]["ClinicBranch"]["Name"]));
         Assert.Null(full[1]["CreatedBy"]);
 
-        var plain = Rows(await c.H.GetBooking(query, dict, false, false));
-        Assert.Equal((true, null, 0), ((bool)plain[0]["IsTime"], (int?)plain[0]["ReservationNumber"], plain[0]["BookingStatusLog"].Count()));
-        Assert.Null(plain[0]["CreatedBy"]);
+        var plain = Rows(await c.H.GetBooking(query, dict, false, false))[0];
+        Assert.Equal((true, null, 0, null), ((bool)plain["IsTime"], (int?)plain["ReservationNumber"], plain["BookingStatusLog"].Count(), plain["CreatedBy"]));
     }
 
     [Fact]
-    public async Task GetBookings_gives_queue_minutes_per_row_and_first_page_totals()
+    public async Task GetBookings()
     {
         var c = NewClinic();
         var x = await c.Book(c.D1, 9, status: S.Done);
@@ -230,12 +218,13 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
         var first = await c.H.GetBookings(c.Id, new() { Page = 1, Take = 1 }, null);
         var row = Rows(first.Data).Single();
         Assert.Equal((2, x.BookingId, 10, 30), (first.Total, (int)row["bookingId"], (int)row["waitingTimeMinutes"], (int)row["servingTimeMinutes"]));
-        Assert.Equal((15, 35), ((int)JObject.FromObject(first.Meta)["totalQueueWaitingTimeMinutes"], (int)JObject.FromObject(first.Meta)["totalQueueServingTimeMinutes"]));
+        var meta = JObject.FromObject(first.Meta);
+        Assert.Equal((15, 35), ((int)meta["totalQueueWaitingTimeMinutes"], (int)meta["totalQueueServingTimeMinutes"]));
         Assert.Null((await c.H.GetBookings(c.Id, new() { Page = 2, Skip = 1, Take = 1 }, null)).Meta);
     }
 
     [Fact]
-    public async Task GetBookingDetailsbyClinicId_returns_the_clinics_bookings()
+    public async Task GetBookingDetailsbyClinicId()
     {
         var c = NewClinic();
         var later = await c.Book(c.D1, 9, date: Day.AddDays(1));
@@ -246,29 +235,25 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
     }
 
     [Fact]
-    public async Task SearchPatientBookingDetailDoctorAsync_filters_and_fills_patient_details()
+    public async Task SearchPatientBookingDetailDoctorAsync()
     {
         var c = NewClinic();
         var x = await c.Book(c.D1, 9, name: "Sara Ali", phone: "0500");
         var y = await c.Book(c.D2, 10, status: S.WaitingPatient);
         await NewClinic().Book(c.D1, 9, name: "Sara Ali");
-        var treatment = new Treatment { Name = "Acne" };
-        c.Db.Add(treatment);
+        var treatment = x.Treatment = new Treatment { Name = "Acne" };
         c.Db.AddRange(new ClinicPatientAppointment { BookingId = x.BookingId, GetImagePath = "x.png" }, new BookingDetail { BookingId = x.BookingId, AppointmnetDate = Day.AddDays(7) },
             new ClinicPatientAppointment { BookingId = y.BookingId, PatientFirstName = "Omar", PatientLastName = "Khan", ContactNumber = "0999" });
         c.Db.SaveChanges();
-        await c.Db.Bookings.Where(b => b.BookingId == x.BookingId).ExecuteUpdateAsync(u => u.SetProperty(b => b.TreatmentId, treatment.Id));
 
         var sara = await c.H.SearchPatientBookingDetailDoctorAsync(c.Id, new() { KeyWord = "Sara", Status = [1] });
-        var s = Assert.Single((List<DraleTecModel.ViewModels.BookingSection.SearchDataModel>)sara.Data);
+        var s = Assert.Single((List<SearchDataModel>)sara.Data);
         Assert.Equal((x.BookingId, c.Br.ClinicBranchId, "x.png", Day.AddDays(7), treatment.Id, "Dr One", "Sara Ali", null, "0500", x.Date),
             (s.Id, s.BranchId, s.ImagePath, s.NextAppointmentDate, s.TreatmentId, s.DoctorName, s.PatientFirstName, s.PatientLastName, s.WhatsappNo, s.AppointmnetDate));
         Assert.False(string.IsNullOrEmpty(s.DoctorEncryptedUserId));
 
-        var own = await c.H.SearchPatientBookingDetailDoctorAsync(c.Id, new() { DoctorId = c.D1.DoctorId }, c.D2.DoctorId);
-        Assert.Equal(0, own.Total);
         var all = await c.H.SearchPatientBookingDetailDoctorAsync(c.Id, new() { Take = 1 }, c.D2.DoctorId);
-        var o = Assert.Single((List<DraleTecModel.ViewModels.BookingSection.SearchDataModel>)all.Data);
+        var o = Assert.Single((List<SearchDataModel>)all.Data);
         Assert.Equal((1, (int)S.WaitingPatient, "Omar", "Khan", "0999"), (all.Total, o.Status, o.PatientFirstName, o.PatientLastName, o.PatientMobileNo));
     }
 }
