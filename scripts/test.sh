@@ -11,14 +11,11 @@ PG_PORT=$((base + 2)) S3_PORT=$((base + 3)) AZURE_PORT=$((base + 4)) LOOPBACK_PO
 work=$(mktemp -d /tmp/beldarex-test.XXXXXX)
 chmod 755 "$work"
 pids=()
-pg_bin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
-
-# PostgreSQL refuses to run as root: it runs as its own user when this script is root.
-as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
+. scripts/postgres.sh
 
 cleanup() {
     for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
-    as_pg "$pg_bin/pg_ctl" -D "$work/pg" -m fast stop >/dev/null 2>&1 || true
+    pg_stop
     wait 2>/dev/null || true
     rm -rf "$work"
 }
@@ -33,10 +30,7 @@ wait_port() {
     return 1
 }
 
-[ "$(id -u)" = 0 ] && chown postgres "$work"
-as_pg "$pg_bin/initdb" -D "$work/pg" -U postgres -A trust >/dev/null
-as_pg "$pg_bin/pg_ctl" -D "$work/pg" -l "$work/pg.log" -w \
-    -o "-p $PG_PORT -k $work -c listen_addresses=127.0.0.1" start >/dev/null
+pg_start
 
 moto_server -H 127.0.0.1 -p "$S3_PORT" >"$work/moto.log" 2>&1 &
 pids+=($!)
