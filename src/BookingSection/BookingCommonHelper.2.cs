@@ -21,6 +21,9 @@ namespace BeldaRex.BookingSection
             int clinicId,
             int? restrictedDoctorId = null)
         {
+            // A restricted doctor takes precedence over the client's DoctorId, as in Search.
+            model.DoctorId = restrictedDoctorId ?? model.DoctorId;
+
             // Null filters become empty lists so the Contains checks below never meet null. The
             // strict model then carries empty lists rather than null.
             var statuses = model.Status ?? new List<int>();
@@ -141,7 +144,7 @@ namespace BeldaRex.BookingSection
                 {
                     // Rows are matched by Id, so a booking returned by several queries appears
                     // once, in the position where it was first added.
-                    if (!allRawBookings.Any(x => x.Id == b.Id)) allRawBookings.Add(b);
+                    if (!allRawBookings.Any(x => x.BookingId == b.BookingId)) allRawBookings.Add(b);
                 }
             }
 
@@ -151,17 +154,17 @@ namespace BeldaRex.BookingSection
                 {
                     // This uses the same Id check, so a waiting-payment row already taken from an
                     // earlier query is skipped.
-                    if (!allRawBookings.Any(x => x.Id == b.Id)) allRawBookings.Add(b);
+                    if (!allRawBookings.Any(x => x.BookingId == b.BookingId)) allRawBookings.Add(b);
                 }
             }
 
             // Fetch booking IDs that already have a BookingAction
-            var allBookingIds = allRawBookings.Select(b => b.Id).Distinct().ToList();
+            var allBookingIds = allRawBookings.Select(b => b.BookingId).Distinct().ToList();
             // An empty page skips the database round trip. Otherwise the Contains becomes a single
             // IN query over the page's ids.
             var actionedBookingIds = allBookingIds.Count == 0
                 ? new HashSet<int>()
-                : (await this._dbContext.Set<DraleTecModel.BookingSection.BookingAction>()
+                : (await this.db.Set<DraleTecModel.BookingSection.BookingAction>()
                     .Where(x => allBookingIds.Contains(x.BookingId))
                     .Select(x => x.BookingId)
                     .Distinct()
@@ -169,18 +172,18 @@ namespace BeldaRex.BookingSection
 
             // Map raw bookings to view models, preserving the actioned flag.
             var viewBookings = allRawBookings
-                .Select(b => new BookingViewModel(b, actionedBookingIds.Contains(b.Id)))
+                .Select(b => new BookingViewModel(b, actionedBookingIds.Contains(b.BookingId)))
                 .ToList();
 
             // Attach existing booking status logs to the mapped view models
-            var bookingIds = allRawBookings.Select(b => b.Id).Distinct().ToList();
+            var bookingIds = allRawBookings.Select(b => b.BookingId).Distinct().ToList();
             // The list starts empty so the loop below still works when there are no bookings.
             List<DraleTecCore.Models.BookingSection.BookingStatusLogViewModel> logsList = new();
 
             if (bookingIds.Any())
             {
                 // A null LogId is stored as 0, which the merge below reads as no log id.
-                logsList = await this._dbContext.Set<DraleTecModel.BookingSection.BookingStatusLog>()
+                logsList = await this.db.Set<DraleTecModel.BookingSection.BookingStatusLog>()
                     .Where(l => bookingIds.Contains(l.BookingId))
                     .Select(l => new DraleTecCore.Models.BookingSection.BookingStatusLogViewModel {
                         BookingId = l.BookingId,
@@ -212,7 +215,7 @@ namespace BeldaRex.BookingSection
             // Computed before pagination so the key sets reflect the full filter:
             //   1. "In-Session Important" — bookings that are both in session and waiting.
             //   2. "Waiting Important" — bookings that are both waiting and waiting for payment.
-            var baseQuery = await buildSearchQueryAsync(model);
+            var baseQuery = await buildSearchQueryAsync(model, clinicId);
 
             // This stays empty unless the status filter below allows in-session bookings.
             var inSessionImportantIds = new HashSet<int>();
@@ -221,16 +224,16 @@ namespace BeldaRex.BookingSection
             {
                 var inSessionIds = await baseQuery
                     .Where(x => x.DoctorStatus == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.InSession)
-                    .Select(x => (int?)x.Id)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 // Ids are selected as int? and then unwrapped, so the result holds only non-null
                 // values.
                 var inSessionSet = inSessionIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
 
-                // Waiting here means Initial status with no doctor status.
+                // Waiting here means Initial status, whatever the doctor status.
                 var waitingIds = await baseQuery
-                    .Where(x => x.Status == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
-                    .Select(x => (int?)x.Id)
+                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
 
@@ -252,14 +255,14 @@ namespace BeldaRex.BookingSection
             if (waitingFilter && waitingPaymentFilter)
             {
                 var waitingIds = await baseQuery
-                    .Where(x => x.Status == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial && x.DoctorStatus == null)
-                    .Select(x => (int?)x.Id)
+                    .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
 
                 var waitingPaymentIds = await baseQuery
                     .Where(x => x.DoctorStatus == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.WaitingPayment)
-                    .Select(x => (int?)x.Id)
+                    .Select(x => (int?)x.BookingId)
                     .ToListAsync();
                 // This set is keyed on the doctor status only, whatever the booking status is.
                 var waitingPaymentSet = waitingPaymentIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
