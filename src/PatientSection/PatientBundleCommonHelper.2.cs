@@ -17,7 +17,7 @@ namespace BeldaRex.PatientSection
         /// package-level totals repeated on each row. A package whose bundle has no items still
         /// yields a single row.
         /// </summary>
-        public async Task<List<PatientBundleExportRow>> GetExportList(PatientBundleSearchBody model, int clinicId)
+        public async Task<List<PatientBundleExportRow>> GetExportList(PatientBundleSearchModel model, int clinicId)
         {
             var query = BuildSearchQuery(model, clinicId);
 

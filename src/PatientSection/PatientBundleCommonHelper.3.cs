@@ -3,6 +3,7 @@ using DraleTecModel.PatientSection.PatientBundleSection;
 using DraleTecCore.Enums.Table;
 using DraleTecCore.Helpers;
 using DraleTecCore.Models;
+using DraleTecCore.Models.PatientSection.PatientBundleSection;
 using DraleTecModel.ClinicSection;
 using DraleTecModel.OperationSection;
 using DraleTecModel.PatientSection;
@@ -22,7 +23,7 @@ namespace BeldaRex.PatientSection
     /// Returns one page of sold bundles plus the overall match count and the unused money total.
     /// clinicId is passed on to the query builder to narrow the search.
     /// </summary>
-    public async Task<SearchResponseViewModel> MostUsedPackages(MostUsedPackagesSearchModel model, bool showUser, int? clinicId)
+    public async Task<SearchResponseViewModel> MostUsedPackages(PatientBundleSearchModel model, bool showUser, int? clinicId)
     {
       var query = BuildSearchQuery(model, clinicId);
 
@@ -53,7 +54,7 @@ namespace BeldaRex.PatientSection
                     ClinicBranch = p.ClinicBranch.Name,
                     PatientName = p.Patient.FullName,
                     PackageValidityByMonth = p.Bundle.PackageValidityByMonth,
-                    ExpirationDate = p.Bundle.PackageValidityByMonth == null ? null : p.PurchaseDate.AddMonths((int)p.Bundle.PackageValidityByMonth),
+                    ExpirationDate = p.Bundle.PackageValidityByMonth == null ? (DateTime?)null : p.PurchaseDate.AddMonths((int)p.Bundle.PackageValidityByMonth),
                     TotalPaid = ((decimal?)p.PatientBundlePayment.Sum(payment => payment.PayCash + payment.PayVisa) ?? 0)
                                 + (p.PatientBundlePatientPackage.Sum(payment => (decimal?)payment.Paid) ?? 0)
                                 - (p.ReturnedPatientBundle.Sum(r => (decimal?)r.Money) ?? 0),

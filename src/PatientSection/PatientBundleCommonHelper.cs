@@ -57,14 +57,14 @@ namespace BeldaRex.PatientSection
             var patientBundles = await query.Select(p => new
             {
                 p.PatientBundleId,
-                bundleName = p.Bundle.BundleName,
-                patientName = p.Patient.PatientName,
+                bundleName = p.Bundle.Name,
+                patientName = p.Patient.FullName,
                 expirationDate = p.ExpirationDate,
                 p.PurchaseDate,
                 PatientBundleConsumingList = p.PatientBundleConsuming != null ? p.PatientBundleConsuming.Select(s => new
                 {
                     s.PatientBundleConsumingId,
-                    operationName = s.OperationRecord.Operation.OperationName,
+                    operationName = s.OperationRecord.Operation.Name,
                     s.BundleItemCount,
                     remainingCount = p.Count - p.PatientBundleConsuming.Where(x => x.IsDeleted == null && x.PatientBundleId == p.PatientBundleId && x.BundleItemId == s.BundleItemId && x.ClinicOfferId == s.ClinicOfferId).Sum(s => s.BundleItemCount),
                     BundleItemPrice = (from offer in db.ClinicOffer
@@ -95,8 +95,8 @@ namespace BeldaRex.PatientSection
                 PatientBundleItemTransferList = p.PatientBundleItemTransfer != null ? p.PatientBundleItemTransfer.Select(s => new
                 {
                     s.PatientBundleItemTransferId,
-                    operationName = s.OperationRecord.Operation.OperationName,
-                    s.Count,
+                    operationName = s.OperationRecord.Operation.Name,
+                    Count = s.TransferValue,
                     s.ExchangePrice,
                     s.ExchangeDate,
                     s.ClinicBranchId,
@@ -108,9 +108,9 @@ namespace BeldaRex.PatientSection
                     s.RefundAmount,
                     s.ReturnDate,
                     lockerId = s.ClinicLockerId,
-                    lockerName = s.ClinicLockerId != null ? s.ClinicLocker.LockerName : null
+                    lockerName = s.ClinicLockerId != null ? s.ClinicLocker.Name : null
                 }).ToList() : null,
-                count = p.PatientBundleItemTransfer.Sum(s => s.Count) + p.PatientBundleConsuming.Sum(s => s.BundleItemCount),
+                count = p.PatientBundleItemTransfer.Sum(s => s.TransferValue) + p.PatientBundleConsuming.Sum(s => s.BundleItemCount),
                 TotalPrice = p.Count * p.Price,
                 OverdueReceivables = (p.Count * p.Price) - (p.PatientBundlePayment != null ? p.PatientBundlePayment.Select(s => s.PaymentAmount).Sum() : 0),
 
@@ -141,13 +141,13 @@ namespace BeldaRex.PatientSection
                 count = patientBundles.Count;
             }
 
-            return new SearchResponseViewModel { Items = patientBundles, Count = count };
+            return new SearchResponseViewModel { Data = patientBundles, Total = count };
         }
 
         /// <summary>
         /// بناء الاستعلام المشترك للبحث وتصدير الإكسل
         /// </summary>
-        private IQueryable<PatientBundle> BuildSearchQuery(PatientBundleSearchModel model, int clinicId)
+        private IQueryable<PatientBundle> BuildSearchQuery(PatientBundleSearchModel model, int? clinicId)
         {
             // FromDate is moved to the start of its day and ToDate to 23:59:59 so a purchase made
             // at any time on the end date still matches the inclusive range.
@@ -200,8 +200,8 @@ namespace BeldaRex.PatientSection
             var patientBundles = await BuildSearchQuery(model, clinicId).Select(p => new
             {
                 p.PatientBundleId,
-                bundleName = p.Bundle.BundleName,
-                patientName = p.Patient.PatientName,
+                bundleName = p.Bundle.Name,
+                patientName = p.Patient.FullName,
                 patientBundleStatus = p.PatientBundleStatus,
                 p.PurchaseDate,
                 expirationDate = p.ExpirationDate,
@@ -210,21 +210,22 @@ namespace BeldaRex.PatientSection
                 TotalPaid = p.PatientBundlePayment != null ? p.PatientBundlePayment.Select(s => s.PaymentAmount).Sum() : 0,
                 Items = p.PatientBundleConsuming.Select(s => new
                 {
-                    operationName = s.OperationRecord.Operation.OperationName,
+                    operationName = s.OperationRecord.Operation.Name,
                     Count = s.BundleItemCount,
                     Price = s.TotalPrice,
                     TotalConsuming = s.BundleItemCount,
                     TotalTransfer = 0m,
                     RemainingCount = p.Count - p.PatientBundleConsuming.Where(x => x.IsDeleted == null && x.PatientBundleId == p.PatientBundleId && x.BundleItemId == s.BundleItemId).Sum(x => x.BundleItemCount)
-                }).Concat(p.PatientBundleItemTransfer.Select(s => new
+                }),
+                Transfers = p.PatientBundleItemTransfer.Select(s => new
                 {
-                    operationName = s.OperationRecord.Operation.OperationName,
-                    Count = s.Count,
+                    operationName = s.OperationRecord.Operation.Name,
+                    Count = s.TransferValue,
                     Price = s.ExchangePrice,
                     TotalConsuming = 0m,
-                    TotalTransfer = s.Count,
+                    TotalTransfer = s.TransferValue,
                     RemainingCount = 0m
-                }))
+                })
             }).ToListAsync();
 
             if (hideReversedRootIds.Count > 0)
@@ -245,7 +246,7 @@ namespace BeldaRex.PatientSection
 
                 if (p.Items != null)
                 {
-                    foreach (var item in p.Items)
+                    foreach (var item in p.Items.Concat(p.Transfers))
                     {
                         hasItems = true;
                         // Each item becomes its own export row carrying the bundle-level totals.
