@@ -53,7 +53,7 @@ namespace BeldaRex.PatientSection
             // same bundle item and offer from the bundle's Count, so rows sharing an item show the
             // same remainder. Example: Count 10 with two rows of 3 and 2 gives 5 on both. Offer
             // price, discount and total fall back to the row's own TotalPrice, or 0 for discount,
-            // when no ClinicOffer matches, because Sum over an empty nullable set yields null.
+            // when no ClinicOffer matches, because Max over an empty set yields null.
             var patientBundles = await query.Select(p => new
             {
                 p.PatientBundleId,
@@ -70,14 +70,14 @@ namespace BeldaRex.PatientSection
                     BundleItemPrice = (from offer in db.ClinicOffer
                                        where offer.ClinicOfferId == s.ClinicOfferId
                                        select offer.Price - offer.Discount
-                                      ).Sum(n => n as double?) ?? s.TotalPrice,
+                                      ).Max(n => n as double?) ?? s.TotalPrice,
                     Discount = (from offer in db.ClinicOffer
                                 where offer.ClinicOfferId == s.ClinicOfferId
                                 select offer.Discount).Sum(n => n as double?) ?? 0,
                     TotalPrice = (from offer in db.ClinicOffer
                                   where offer.ClinicOfferId == s.ClinicOfferId
                                   select offer.Price
-                                 ).Sum(n => n as double?) ?? s.TotalPrice,
+                                 ).Max(n => n as double?) ?? s.TotalPrice,
                     s.Note,
                     s.BundleItemConsumingDate
                 }).ToList() : null,

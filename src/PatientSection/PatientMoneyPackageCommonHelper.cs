@@ -121,7 +121,7 @@ namespace BeldaRex.PatientSection
                         ModifiedDate = m.ModifiedDate,
                     } : null,
                 })
-            }).Take(model.Take).Skip(model.Skip).ToListAsync();
+            }).Skip(model.Skip).Take(model.Take).ToListAsync();
 
             return result;
         }
