@@ -6,7 +6,7 @@ using DraleTecModel.BookingSection;
 namespace BeldaRex.BookingSection;
 
 /// <summary>The booking jobs: making a booking, the searches and queue, and the booking reports.</summary>
-public interface IBookingCommonHelper : IBaseCommonHelper
+public interface IBookingCommonHelper
 {
     Task<Booking> Insert(Booking booking, List<int> operationList, int clinicId, UserTypeEnum userType, string userId);
     Task<SearchResponseViewModel> Search(BookingSearchModel model, int clinicId, bool showUser = false, bool filterByClinicBranch = false, int? restrictedDoctorId = null);

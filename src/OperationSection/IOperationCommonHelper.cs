@@ -4,7 +4,7 @@ using DraleTecCore.Models.OperationSection;
 namespace BeldaRex.OperationSection
 {
     /// <summary>The clinic's procedures.</summary>
-    public interface IOperationCommonHelper : IBaseCommonHelper
+    public interface IOperationCommonHelper
     {
         Task<SearchResponseViewModel> Search(OperationSearchModel model, int clinicId);
     }

@@ -5,7 +5,7 @@ using DraleTecModel.OperationRecordSection;
 namespace BeldaRex.Interfaces
 {
     /// <summary>Drugs that left the stocks: used in procedures or sold on bills.</summary>
-    public interface IStockConsumptionCommonHelper : IBaseCommonHelper
+    public interface IStockConsumptionCommonHelper
     {
         /// <summary>One page of the merged rows, newest first, with the count of all of them.</summary>
         Task<SearchResponseViewModel> Search(StockConsumptionSearchModel model, int clinicId);
