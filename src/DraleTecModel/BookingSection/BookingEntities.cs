@@ -89,8 +89,6 @@ public class BookingAction
 {
     public int BookingActionId { get; set; }
     public int BookingId { get; set; }
-    public string? Notes { get; set; }
-    public DateTime CreatedDate { get; set; }
 }
 
 public class Treatment

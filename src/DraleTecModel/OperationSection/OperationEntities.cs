@@ -36,7 +36,6 @@ public class OperationDrug
     public int OperationDrugId { get; set; }
     public int OperationId { get; set; }
     public int DrugId { get; set; }
-    public decimal Count { get; set; }
 }
 
 /// <summary>A branch that offers an operation.</summary>

@@ -48,8 +48,6 @@ public class PatientFile
     public string Name { get; set; } = null!;
     public int PatientId { get; set; }
     public int? MedicalOperationId { get; set; }
-    public string? Path { get; set; }
-    public string? BackupPath { get; set; }
 }
 
 public class PatientVisaType
