@@ -3,6 +3,7 @@ using System.Text;
 using Amazon.Runtime;
 using Amazon.S3;
 using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Models;
 using BeldaRex.DraleTecFile.Models;
 using BeldaRex.DraleTecFile.Services;
 using DraleTecCore.Enums;
@@ -44,6 +45,9 @@ public class FileHelperTests : IDisposable
         Assert.Equal(Path.Combine(env.WebRoot, "docs"), Path.GetDirectoryName(saved));
         Assert.Matches(@"^scan\.v2\.[0-9a-f-]{36}\.pdf$", Path.GetFileName(saved));
         Assert.Equal(bytes, File.ReadAllBytes(saved));
+        // A name sent with its client folder is saved by its own name, in the upload folder.
+        var withFolder = new FormFileCollection { new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "scans/scan.pdf") };
+        Assert.Matches(@"^scan\.[0-9a-f-]{36}\.pdf$", Path.GetRelativePath(Path.Combine(env.WebRoot, "docs"), await Helper.UploadFile("docs", withFolder)));
         var empty = new FormFileCollection { new FormFile(new MemoryStream(), 0, 0, "file", "empty.pdf") };
         Assert.Null(await Helper.UploadFile("docs", empty));
     }
@@ -149,6 +153,10 @@ public abstract class StoreTests : IDisposable
         Assert.Equal(content, Read(await DownloadJob(7, data.BackupPath, "patient", clinicId)));
         await RemoveStored(data.BackupPath);
         Assert.Equal(content, Read(await DownloadJob(7, data.BackupPath, "patient", clinicId)));
+        // A failed fetch leaves no copy that a later call would serve as fresh.
+        File.SetLastWriteTimeUtc(Local(data), DateTime.UtcNow.AddMinutes(-31));
+        Assert.Null(await DownloadJob(7, data.BackupPath, "patient", clinicId));
+        Assert.Null(await DownloadJob(7, data.BackupPath, "patient", clinicId));
     }
 
     [Fact]
@@ -167,6 +175,8 @@ public abstract class StoreTests : IDisposable
         var request = new DefaultHttpContext { Request = { Scheme = "https", Host = new HostString("clinic.example") } }.Request;
         var file = new PatientFileViewModel { PatientId = 7, PatientFileId = 1, Path = data.Path, BackupPath = data.BackupPath };
         Assert.Equal($"https://clinic.example/{data.Path}", await UrlJob(file, request, "patient", clinicId));
+        // The lookup holds the file no longer: a cache refresh may open it alone.
+        new FileStream(Local(data), FileMode.Open, FileAccess.Write, FileShare.None).Dispose();
         // No backup path, or one the store does not hold: no address.
         file.BackupPath = null;
         Assert.Null(await UrlJob(file, request, "patient", clinicId));
@@ -225,6 +235,14 @@ public class AzureStoreTests : StoreTests, IClassFixture<DatabaseFixture>
         UrlJob = service.GetURLByFileID;
         RemoveStored = name => Blob(name).DeleteAsync();
         Stored = async name => await Blob(name).ExistsAsync() ? (await Blob(name).DownloadContentAsync()).Value.Content.ToArray() : null;
+    }
+
+    [Fact]
+    public async Task UploadKeepsNewContainerPrivate()
+    {
+        await UploadJob(new DTOUploadFile { DataId = 7, FileStream = new MemoryStream([1]), OriginalFileName = "scan.pdf" }, "patient", clinicId);
+        var container = new BlobServiceClient(Environment.GetEnvironmentVariable("BELDAREX_AZURE_CONNECTION")).GetBlobContainerClient(holder);
+        Assert.Equal(PublicAccessType.None, (await container.GetAccessPolicyAsync()).Value.BlobPublicAccess);
     }
 
     [Fact]

@@ -60,6 +60,7 @@ namespace BeldaRex.DraleTecFile.Services
 
             catch (Exception ex)
             {
+                File.Delete(tempPath);
                 DeleteLocalFile(newFileName, clinicId, partType, model.DataId);
                 await _fileTransferUtility.S3Client.DeleteObjectAsync(new DeleteObjectRequest
                 {
@@ -107,21 +108,30 @@ namespace BeldaRex.DraleTecFile.Services
                         if (!localFileInfo.Exists || (DateTime.UtcNow - localFileInfo.LastWriteTimeUtc) > cacheExpiration)
                         {
                             // Download AWS Object ʕ⊙ᴥ⊙ʔ
-                            var awsResponse = await _s3Client.GetObjectAsync(bucketName, fileName);
+                            using var awsResponse = await _s3Client.GetObjectAsync(bucketName, fileName);
                             contentType = awsResponse.Headers.ContentType ?? GetMimeType(fileName);
 
                             // Stream copy with timeout (≖_≖) #TimeoutGuard
                             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                            await using var fs = new FileStream(
-                                localFilePath,
-                                FileMode.Create,
-                                FileAccess.Write,
-                                FileShare.None,
-                                bufferSize: 81920,
-                                useAsync: true
-                            );
+                            try
+                            {
+                                await using var fs = new FileStream(
+                                    localFilePath,
+                                    FileMode.Create,
+                                    FileAccess.Write,
+                                    FileShare.None,
+                                    bufferSize: 81920,
+                                    useAsync: true
+                                );
 
-                            await awsResponse.ResponseStream.CopyToAsync(fs, bufferSize: 81920, cts.Token);
+                                await awsResponse.ResponseStream.CopyToAsync(fs, bufferSize: 81920, cts.Token);
+                            }
+                            catch
+                            {
+                                // A failed or timed-out copy leaves no partial file to be served as fresh.
+                                File.Delete(localFilePath);
+                                throw;
+                            }
                         }
                         else
                         {
@@ -195,7 +205,11 @@ namespace BeldaRex.DraleTecFile.Services
                 string asWeb = null;
                 string filePath = null;
                 if (!string.IsNullOrEmpty(model.BackupPath))
-                    asWeb = (await DownloadAWSFile(model.PatientId, model.BackupPath, partType, clinicId))?.FileDownloadName;
+                {
+                    var download = await DownloadAWSFile(model.PatientId, model.BackupPath, partType, clinicId);
+                    download?.Stream.Dispose();
+                    asWeb = download?.FileDownloadName;
+                }
                 else
                     asWeb = null;
                 if (asWeb == null)

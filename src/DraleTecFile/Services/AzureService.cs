@@ -57,10 +57,10 @@ namespace BeldaRex.DraleTecFile.Services
                 // Create container if is not exists
                 var containerResult = await container.CreateIfNotExistsAsync(PublicAccessType.None);
 
-                // Set Publicly available if container create new
+                // A newly created container stays private: its files are served from the local copy
                 if (containerResult != null && containerResult.GetRawResponse().Status == 201)
                 {
-                    await container.SetAccessPolicyAsync(PublicAccessType.Blob);
+                    await container.SetAccessPolicyAsync(PublicAccessType.None);
                 }
 
                 var blob = container.GetBlobClient(newFileName);
@@ -92,6 +92,7 @@ namespace BeldaRex.DraleTecFile.Services
             }
             catch (Exception ex)
             {
+                File.Delete(tempFilePath);
                 DeleteLocalFile(
                     newFileName,
                     clinicId,
@@ -152,19 +153,29 @@ namespace BeldaRex.DraleTecFile.Services
 
                             // download the content
                             var azureDownloadResult = await blob.DownloadAsync();
+                            using var azureDownload = azureDownloadResult.Value;
 
 
                             // Try to use the blob's content type if available, otherwise fallback to helper
                             contentType = azureDownloadResult.Value.ContentType ?? BaseCommonHelper.GetMimeType(fileName);
 
                             // Save to cache with timeout protection
-                            var cacheCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                            using var cacheCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
                             // The FileStream must be in `using`, because if not it's be a resource memory leaks.
                             // The FileOptions.Asynchronous must be the way prevent download request from being block, or other endpoints can't working.
-                            await using (var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+                            try
                             {
-                                await azureDownloadResult.Value.Content.CopyToAsync(fileStream, cacheCts.Token);
+                                await using (var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+                                {
+                                    await azureDownloadResult.Value.Content.CopyToAsync(fileStream, cacheCts.Token);
+                                }
+                            }
+                            catch
+                            {
+                                // A failed or timed-out copy leaves no partial file to be served as fresh.
+                                File.Delete(localPath);
+                                throw;
                             }
                         }
                         else
@@ -266,6 +277,7 @@ namespace BeldaRex.DraleTecFile.Services
                 {
                     return null;
                 }
+                downloadResult.Stream.Dispose();
 
                 var path = model.Path?.Replace("\\", "/");
 

@@ -30,7 +30,7 @@ namespace BeldaRex.DraleTecFile.Services
             var file = files[0];
             if (file.Length > 0)
             {
-                var fileList = file.FileName.Split('.').Where(s => s != null && s != "").ToList();
+                var fileList = Path.GetFileName(file.FileName).Split('.').Where(s => s != null && s != "").ToList();
                 int fileLength = fileList.Count();
 
                 var fileName = string.Join(".", fileList.Take(fileLength - 1).ToArray()) + "." + Guid.NewGuid().ToString() + "." + fileList[fileLength - 1];

@@ -87,7 +87,8 @@ namespace BeldaRex.DraleTecFile.Services
             }
             catch (Exception ex)
             {
-                // Drops the local copy so no file is left that has no cloud backup.
+                // Drops the temp file and the local copy so no file is left that has no cloud backup.
+                File.Delete(tempPath);
                 DeleteLocalFile(newFileName, clinicId, partType, model.DataId);
                 await LogError(ex, model);
                 throw new InvalidOperationException(
@@ -151,19 +152,28 @@ namespace BeldaRex.DraleTecFile.Services
                         else
                         {
                             // FileMode.Create truncates any stale copy before the object is
-                            // streamed in.
-                            await using (FileStream outputStream = new(
-                                localFilePath, FileMode.Create,
-                                FileAccess.Write, FileShare.None, 81920, useAsync: true))
+                            // streamed in; a failed download deletes it, so no empty or partial
+                            // copy is served as fresh.
+                            try
                             {
-                                Google.Apis.Storage.v1.Data.Object gcsObject = await Storage.DownloadObjectAsync(
-                                    bucketName, objectName, outputStream,
-                                    cancellationToken: default);
-                                // Falls back to the extension-based type when the stored object
-                                // has none.
-                                contentType = string.IsNullOrWhiteSpace(gcsObject.ContentType)
-                                    ? GetMimeType(localFileName)
-                                    : gcsObject.ContentType;
+                                await using (FileStream outputStream = new(
+                                    localFilePath, FileMode.Create,
+                                    FileAccess.Write, FileShare.None, 81920, useAsync: true))
+                                {
+                                    Google.Apis.Storage.v1.Data.Object gcsObject = await Storage.DownloadObjectAsync(
+                                        bucketName, objectName, outputStream,
+                                        cancellationToken: default);
+                                    // Falls back to the extension-based type when the stored object
+                                    // has none.
+                                    contentType = string.IsNullOrWhiteSpace(gcsObject.ContentType)
+                                        ? GetMimeType(localFileName)
+                                        : gcsObject.ContentType;
+                                }
+                            }
+                            catch
+                            {
+                                File.Delete(localFilePath);
+                                throw;
                             }
                         }
                     }
@@ -249,6 +259,7 @@ namespace BeldaRex.DraleTecFile.Services
                 {
                     return null;
                 }
+                result.Stream.Dispose();
 
                 string? normalizedPath = model.Path?.Replace("\\", "/");
                 return $"{request.Scheme}://{request.Host}" + "/" + normalizedPath;
