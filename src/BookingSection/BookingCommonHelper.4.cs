@@ -40,7 +40,7 @@ namespace BeldaRex.BookingSection
           
             int totalRecords = await query.CountAsync();
 
-            var results = await query.Skip(model.Skip).Take(model.Take).Select(b => new
+            var results = await query.OrderBy(b => b.Date).ThenBy(b => b.StartTime).ThenBy(b => b.BookingId).Skip(model.Skip).Take(model.Take).Select(b => new
             {
                 Id = b.BookingId,
                 BranchId = b.ClinicBranchId,

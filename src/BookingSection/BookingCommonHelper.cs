@@ -513,7 +513,7 @@ public partial class BookingCommonHelper : BaseCommonHelper, IBookingCommonHelpe
 
     /// <summary>
     /// Lists only Done bookings, paired with their operations that have no OperationRecordId.
-    /// Unlike Search, there is no status-list filter here and no explicit ordering before paging.
+    /// Unlike Search, there is no status-list filter here.
     /// </summary>
     public async Task<SearchResponseViewModel> DoneWithoutOperationReport(BookingSearchModel model, int clinicId, int? restrictedDoctorId = null)
     {
@@ -578,6 +578,8 @@ public partial class BookingCommonHelper : BaseCommonHelper, IBookingCommonHelpe
         // Include has no effect once the query is projected with Select; the projection reads
         // BookingOperation directly.
         query = query.Include(b => b.BookingOperation);
+        // Ordered before Skip/Take so pages are stable.
+        query = query.OrderBy(s => s.StartTime).ThenBy(s => s.BookingId);
 
         var total = await query.CountAsync();
 

@@ -155,6 +155,10 @@ public class BookingTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtu
         var row = Rows(res.Data).Single();
         Assert.Equal((1, done.BookingId, "Rana"), (res.Total, (int)row["BookingId"], (string)row["User"]["CreatedBy"]["Name"]));
         Assert.Equal(["Peel"], row["OperationNotExistList"].Select(o => (string)o["Name"]));
+        // Pages follow the start time, whatever order the bookings were made in.
+        var early = await c.Book(c.D2, 8, status: S.Done, ops: [c.Op1.OperationId]);
+        async Task<int> Page(int skip) => (int)Rows((await c.H.DoneWithoutOperationReport(new() { Skip = skip, Take = 1 }, c.Id)).Data).Single()["BookingId"];
+        Assert.Equal((early.BookingId, done.BookingId), (await Page(0), await Page(1)));
     }
 
     [Fact]
