@@ -134,7 +134,7 @@ namespace BeldaRex
 
             try
             {
-                var result = await _externalLogService.LogAsync(httpRequest, logType);
+                using var result = await _externalLogService.LogAsync(httpRequest, logType);
                 // Pending context changes are saved right after the logged call and before the
                 // response body is read.
                 await db.SaveChangesAsync();
