@@ -49,13 +49,13 @@ namespace BeldaRex.MedicalStaffSection
             if (doctorOperationTime == null && op.OperationCategoryId != null)
             {
                 doctorOperationTime = await db.DoctorOperationTimes.FirstOrDefaultAsync(s =>
-                    s.ClinicId == clinicId && s.DoctorId == doctorId && s.OperationCategoryId == op.OperationCategoryId);
+                    s.ClinicId == clinicId && s.DoctorId == doctorId && s.OperationCategoryId == op.OperationCategoryId && s.OperationId == null);
             }
 
             if (doctorOperationTime == null && op.OperationCategoryId != null)
             {
                 doctorOperationTime = await db.DoctorOperationTimes.FirstOrDefaultAsync(s =>
-                    s.ClinicId == clinicId && s.DoctorId == null && s.OperationCategoryId == op.OperationCategoryId);
+                    s.ClinicId == clinicId && s.DoctorId == null && s.OperationCategoryId == op.OperationCategoryId && s.OperationId == null);
             }
 
             if (doctorOperationTime == null)

@@ -36,8 +36,17 @@ namespace BeldaRex.PatientSection
         {
             var query = BuildSearchQuery(model, clinicId);
 
+            // Bundles whose root was reversed are dropped before the count and the page, so pages
+            // come back full and Count holds the full filtered total.
+            var hideReversedRootIds = await GetPatientBundleRootIdsEffectivelyReversedAsync(clinicId);
+            if (hideReversedRootIds.Count > 0)
+            {
+                query = query
+                    .Where(p => !hideReversedRootIds.Contains(p.PatientBundleId));
+            }
+
             // Count is taken from the filtered query before Skip/Take so it holds the full match
-            // total; it is replaced below only when reversed bundles are dropped.
+            // total.
             int count = query.Count();
 
             // Apply pagination if needed
@@ -128,18 +137,6 @@ namespace BeldaRex.PatientSection
                 } : null,
 
             }).ToListAsync();
-
-            // Bundles whose root was reversed are removed after paging, so a page can come back
-            // shorter than TableLength, and Count then reflects only the rows left on this page
-            // rather than the full filtered total.
-            var hideReversedRootIds = await GetPatientBundleRootIdsEffectivelyReversedAsync(clinicId);
-            if (hideReversedRootIds.Count > 0)
-            {
-                patientBundles = patientBundles
-                    .Where(p => !hideReversedRootIds.Contains(p.PatientBundleId))
-                    .ToList();
-                count = patientBundles.Count;
-            }
 
             return new SearchResponseViewModel { Data = patientBundles, Total = count };
         }

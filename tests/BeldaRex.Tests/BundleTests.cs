@@ -141,8 +141,9 @@ public class BundleTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixtur
         Assert.Equal(Of(x.Sold), await Found(new() { PatientBundleStatusList = [InProgress], PatientId = x.Sara.PatientId }));
         Assert.Equal(Of(x.Empty), await Found(new() { ClinicBranchList = [x.North.ClinicBranchId] }));
         Assert.Equal(Of(x.Sold), await Found(new() { FromDate = D(3, 10), ToDate = D(3, 10), bundleId = x.Glow.BundleId }));
-        // Page 2 holds Sold and Reversed; Reversed is hidden.
-        Assert.Equal(Of(x.Sold), await Found(new() { UsePagination = true, Page = 2, TableLength = 2 }));
+        // Reversed is hidden before paging: page 2 of two rows holds Sold, and the total counts three.
+        var page = await h.Search(new() { UsePagination = true, Page = 2, TableLength = 2 }, x.Clinic);
+        Assert.Equal((3, Of(x.Sold)), (page.Total, Ids(Rows(page), "PatientBundleId")));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public class StaffTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixture
     }
 
     [Fact]
-    public async Task OperationTime_UncategorisedOperationSkipsOtherOperationsSettings()
+    public async Task OperationTime_SkipsOtherOperationsSettings()
     {
         using var db = fixture.CreateContext();
         var doctor = NewDoctor(db);
@@ -95,6 +95,13 @@ public class StaffTests(DatabaseFixture fixture) : IClassFixture<DatabaseFixture
         Time(db, 50, doctorId: doctor.DoctorId);
 
         Assert.Equal(50, await OperationTimes(db).CalculateDoctorOperationTime(op.OperationId, doctor.DoctorId, _clinic));
+        // Another operation's rows that also name its category are not the category's setting.
+        var category = new OperationCategory { ClinicId = _clinic, Name = "Skin" };
+        var face = NewOperation(db, "Face", category);
+        var neck = NewOperation(db, "Neck", category);
+        Time(db, 35, doctor.DoctorId, neck.OperationId, category.OperationCategoryId);
+        Time(db, 15, operationId: neck.OperationId, categoryId: category.OperationCategoryId);
+        Assert.Equal(50, await OperationTimes(db).CalculateDoctorOperationTime(face.OperationId, doctor.DoctorId, _clinic));
     }
 
     private static readonly DateTime Monday = new(2025, 6, 2);
