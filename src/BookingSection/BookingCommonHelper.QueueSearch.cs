@@ -224,18 +224,16 @@ namespace BeldaRex.BookingSection
             {
                 var inSessionIds = await baseQuery
                     .Where(x => x.DoctorStatus == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.InSession)
-                    .Select(x => (int?)x.BookingId)
+                    .Select(x => x.BookingId)
                     .ToListAsync();
-                // Ids are selected as int? and then unwrapped, so the result holds only non-null
-                // values.
-                var inSessionSet = inSessionIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
+                var inSessionSet = inSessionIds.ToHashSet();
 
                 // Waiting here means Initial status, whatever the doctor status.
                 var waitingIds = await baseQuery
                     .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial)
-                    .Select(x => (int?)x.BookingId)
+                    .Select(x => x.BookingId)
                     .ToListAsync();
-                var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
+                var waitingSet = waitingIds.ToHashSet();
 
                 // Only ids present in both the in-session set and the waiting set are flagged.
                 inSessionImportantIds = inSessionSet.Intersect(waitingSet).ToHashSet();
@@ -256,16 +254,16 @@ namespace BeldaRex.BookingSection
             {
                 var waitingIds = await baseQuery
                     .Where(x => x.BookingStatusId == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.Initial)
-                    .Select(x => (int?)x.BookingId)
+                    .Select(x => x.BookingId)
                     .ToListAsync();
-                var waitingSet = waitingIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
+                var waitingSet = waitingIds.ToHashSet();
 
                 var waitingPaymentIds = await baseQuery
                     .Where(x => x.DoctorStatus == (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.WaitingPayment)
-                    .Select(x => (int?)x.BookingId)
+                    .Select(x => x.BookingId)
                     .ToListAsync();
                 // This set is keyed on the doctor status only, whatever the booking status is.
-                var waitingPaymentSet = waitingPaymentIds.Where(x => x != null).Select(x => x!.Value).ToHashSet();
+                var waitingPaymentSet = waitingPaymentIds.ToHashSet();
 
                 // Only ids present in both the waiting set and the waiting-payment set are
                 // flagged.

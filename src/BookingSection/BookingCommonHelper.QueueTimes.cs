@@ -91,11 +91,11 @@ namespace BeldaRex.BookingSection
                 }
 
 
-                // 4 and 7 are compared with BookingStatusId values, both for the booking's current
-                // status and for its status log rows; the filter below and the duration
-                // calculation both depend on them.
-                var waitingStatus = 4;
-                var inSessionStatus = 7;
+                // Compared with BookingStatusId values, both for the booking's current status and
+                // for its status log rows; the filter below and the duration calculation both
+                // depend on them.
+                var waitingStatus = (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.WaitingPatient;
+                var inSessionStatus = (int)DraleTecCore.Enums.BookingEnum.BookingStatusEnum.InSession;
 
                 // A visit is kept if it is waiting or in session now, or if its log shows it ever
                 // was, so finished visits that passed through the queue still count toward the

@@ -104,7 +104,6 @@ public partial class BookingCommonHelper : BaseCommonHelper, IBookingCommonHelpe
             var patientPhones = model.PatientPhoneList;
             if (patientPhones != null && patientPhones.Count > 0)
             {
-                // OR עם משתני מילה (SQL Server): הזמנה שמפנה ל-PatientId אחר או שיש לה טלפון באיחוד
                 query = query.Where(s => s.PatientId == model.PatientId
                     || (!string.IsNullOrEmpty(s.PatientPhone) && patientPhones.Contains(s.PatientPhone))
                     || (s.Patient != null && s.Patient.Mobile != null && patientPhones.Contains(s.Patient.Mobile))
@@ -483,7 +482,7 @@ public partial class BookingCommonHelper : BaseCommonHelper, IBookingCommonHelpe
             var logs = b.Logs.Select(l => (l.BookingStatusId, l.CreatedDate));
             // Passes the current status so the helper can account for a status still open; the
             // null third argument is passed as is.
-            var (status3 ,status4) = BookingStatusDurationHelper.Calculate(b.BookingStatusId, logs, null);
+            var (waitingMinutes, inSessionMinutes) = BookingStatusDurationHelper.Calculate(b.BookingStatusId, logs, null);
 
             return (object)new
             {
@@ -499,8 +498,8 @@ public partial class BookingCommonHelper : BaseCommonHelper, IBookingCommonHelpe
                 b.BookingStatus,
                 b.ClinicRoom,
                 b.OperationList,
-                StatusInRoomTime = status3,
-                StatusSittingTime = status4
+                StatusInRoomTime = waitingMinutes,
+                StatusSittingTime = inSessionMinutes
             };
         }).ToList();
 
