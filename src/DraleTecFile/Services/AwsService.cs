@@ -24,14 +24,14 @@ namespace BeldaRex.DraleTecFile.Services
         }
         public async Task<FileData> AWSUploadFile(DTOUploadFile model, string partType, int clinicId)
         {
-            var _bucketName = GetProviderSettingsAsync(clinicId);
-            if (string.IsNullOrEmpty(_bucketName))
+            var bucketName = GetProviderSettingsAsync(clinicId);
+            if (string.IsNullOrEmpty(bucketName))
                 return null;
 
-            var _fileTransferUtility = new TransferUtility(_s3Client);
+            var fileTransferUtility = new TransferUtility(_s3Client);
             var tempPath = await SaveStreamToTempFileAsync(model.FileStream);
             string ext = Path.GetExtension(model.OriginalFileName);
-            var newFileName = $"{clinicId}_{_bucketName}_{partType}_{model.DataId}_{Guid.NewGuid()}{ext}";
+            var newFileName = $"{clinicId}_{bucketName}_{partType}_{model.DataId}_{Guid.NewGuid()}{ext}";
             try
             {
 
@@ -43,12 +43,12 @@ namespace BeldaRex.DraleTecFile.Services
                 {
                     InputStream = model.FileStream,
                     Key = newFileName,
-                    BucketName = _bucketName,
+                    BucketName = bucketName,
                     ContentType = GetMimeType(model.OriginalFileName),
                     CannedACL = S3CannedACL.Private
                 };
 
-                await _fileTransferUtility.UploadAsync(uploadRequest);
+                await fileTransferUtility.UploadAsync(uploadRequest);
                 var localPath = GetLocalFilePath(newFileName, clinicId, partType, model.DataId);
 
                 return new FileData
@@ -62,9 +62,9 @@ namespace BeldaRex.DraleTecFile.Services
             {
                 File.Delete(tempPath);
                 DeleteLocalFile(newFileName, clinicId, partType, model.DataId);
-                await _fileTransferUtility.S3Client.DeleteObjectAsync(new DeleteObjectRequest
+                await fileTransferUtility.S3Client.DeleteObjectAsync(new DeleteObjectRequest
                 {
-                    BucketName = _bucketName,
+                    BucketName = bucketName,
                     Key = newFileName
                 });
                 await LogError(ex, model);
@@ -85,10 +85,10 @@ namespace BeldaRex.DraleTecFile.Services
                 if (!Directory.Exists(directory))
                     Directory.CreateDirectory(directory);
 
-                // Threshold configuration ∑(っ°口°)っ
+                // Threshold configuration
                 var cacheExpiration = TimeSpan.FromMinutes(30);
 
-                // File existence & freshness check ʕ•ᴥ•ʔ
+                // File existence & freshness check
                 var localFileInfo = new FileInfo(localFilePath);
                 bool needsDownload =
                     !localFileInfo.Exists ||
@@ -103,15 +103,15 @@ namespace BeldaRex.DraleTecFile.Services
 
                     try
                     {
-                        // Double-check inside lock ᕙ(⇀‸↼‶)ᕗ
+                        // Double-check inside lock
                         localFileInfo.Refresh();
                         if (!localFileInfo.Exists || (DateTime.UtcNow - localFileInfo.LastWriteTimeUtc) > cacheExpiration)
                         {
-                            // Download AWS Object ʕ⊙ᴥ⊙ʔ
+                            // Download AWS Object
                             using var awsResponse = await _s3Client.GetObjectAsync(bucketName, fileName);
                             contentType = awsResponse.Headers.ContentType ?? GetMimeType(fileName);
 
-                            // Stream copy with timeout (≖_≖) #TimeoutGuard
+                            // Stream copy with timeout
                             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                             try
                             {
@@ -173,14 +173,13 @@ namespace BeldaRex.DraleTecFile.Services
         }
         public virtual async Task<bool> DeleteAWSFile(int typeId, string fileName, string partType, int clinicId)
         {
-            var awsBucket = GetProviderSettingsAsync(clinicId);
-            if (string.IsNullOrEmpty(awsBucket))
+            var bucketName = GetProviderSettingsAsync(clinicId);
+            if (string.IsNullOrEmpty(bucketName))
                 return false;
-            var bucketName = awsBucket;
             var fileTransferUtility = new TransferUtility(_s3Client);
             try
             {
-                // Delete remote file from AWS S3 (UwU)
+                // Delete remote file from AWS S3
                 var deleteObjectRequest = new DeleteObjectRequest
                 {
                     BucketName = bucketName,
@@ -189,12 +188,12 @@ namespace BeldaRex.DraleTecFile.Services
 
                 await fileTransferUtility.S3Client.DeleteObjectAsync(deleteObjectRequest);
                 DeleteLocalFile(fileName, clinicId, partType, typeId);
-                return true; // Deletion successful!
+                return true;
             }
             catch (Exception ex)
             {
                 await LogError(ex, fileName);
-                return false; // Deletion failed (╥_╥)
+                return false;
             }
         }
 

@@ -39,7 +39,6 @@ namespace BeldaRex.DraleTecFile.Services
                 return null;
             }
 
-            var containerNameVal = containerName;
             var tempFilePath = await BaseCommonHelper.SaveStreamToTempFileAsync(model.FileStream);
             var extension = Path.GetExtension(model.OriginalFileName);
             var newFileName = $"{clinicId}_{partType}_{model.DataId}_{Guid.NewGuid()}{extension}";
@@ -52,7 +51,7 @@ namespace BeldaRex.DraleTecFile.Services
                     partType,
                     model.DataId);
                 File.Delete(tempFilePath);
-                var container = _blobServiceClient.GetBlobContainerClient(containerNameVal);
+                var container = _blobServiceClient.GetBlobContainerClient(containerName);
 
                 // Create container if is not exists
                 var containerResult = await container.CreateIfNotExistsAsync(PublicAccessType.None);
@@ -104,7 +103,7 @@ namespace BeldaRex.DraleTecFile.Services
             }
         }
 
-        // Dictionary to keep per-file locks, because that multiple file can be download by 1 symytime.
+        // Dictionary to keep per-file locks, because several requests can download one file at the same time.
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _fileLocks = new();
 
         public virtual async Task<FileDownloadResult?> DownloadFromAzure(int typeId, string fileName, string partType, int clinicId)
@@ -137,7 +136,7 @@ namespace BeldaRex.DraleTecFile.Services
                 if (cacheExpired)
                 {
                     // Prepare a fresh file: Delete old cache and download new file from Azure to cache
-                    // Prevent other thread to overwrite into the same file at the same time by using SemaphoreSlime as a Lock.
+                    // Prevent other thread to overwrite into the same file at the same time by using SemaphoreSlim as a Lock.
                     var fileLock = _fileLocks.GetOrAdd(localPath, _ => new SemaphoreSlim(1, 1));
                     await fileLock.WaitAsync();
 
@@ -229,11 +228,9 @@ namespace BeldaRex.DraleTecFile.Services
                 return false;
             }
 
-            var containerNameVal = containerName;
-
             try
             {
-                var container = _blobServiceClient.GetBlobContainerClient(containerNameVal);
+                var container = _blobServiceClient.GetBlobContainerClient(containerName);
                 var blob = container.GetBlobClient(fileName);
                 await blob.DeleteIfExistsAsync(DeleteSnapshotsOption.IncludeSnapshots);
                 
