@@ -34,7 +34,7 @@ namespace BeldaRex.PatientSection
                 ExpirationDate = p.Bundle.PackageValidityByMonth != null
                     ? (DateTime?)p.PurchaseDate.AddMonths((int)p.Bundle.PackageValidityByMonth) : null,
                 ClinicBranch = p.ClinicBranch.Name,
-                TotalPrice = (decimal)p.TotalPrice,
+                TotalPrice = p.TotalPrice,
                 TotalPaid =
                     ((decimal?)p.PatientBundlePayment.Sum(payment => payment.PayCash + payment.PayVisa) ?? 0)
                     + (p.PatientBundlePatientPackage.Sum(payment => (decimal?)payment.Paid) ?? 0)
@@ -43,21 +43,21 @@ namespace BeldaRex.PatientSection
                 {
                     OperationName = bi.Operation.Name,
                     Count = (decimal)bi.Count,
-                    Price = (decimal)bi.Price,
-                    TotalConsuming = (decimal?)bi.PatientBundleConsuming
+                    Price = bi.Price,
+                    TotalConsuming = bi.PatientBundleConsuming
                         .Where(s => s.BundleItemId == bi.BundleItemId && s.PatientBundleId == p.PatientBundleId)
                         .Sum(s => (decimal?)s.Consuming) ?? 0,
-                    TotalTransfer = (decimal?)bi.PatientBundleItemTransfer
+                    TotalTransfer = bi.PatientBundleItemTransfer
                         .Where(s => s.BundleItemId == bi.BundleItemId && s.PatientBundleId == p.PatientBundleId)
                         .Sum(s => (decimal?)s.TransferValue) ?? 0,
                     RemainingMoney = ((decimal)bi.Count
-                        - ((decimal?)bi.PatientBundleConsuming
+                        - (bi.PatientBundleConsuming
                             .Where(s => s.BundleItemId == bi.BundleItemId && s.PatientBundleId == p.PatientBundleId)
                             .Sum(s => (decimal?)s.Consuming) ?? 0)
-                        - ((decimal?)bi.PatientBundleItemTransfer
+                        - (bi.PatientBundleItemTransfer
                             .Where(s => s.BundleItemId == bi.BundleItemId && s.PatientBundleId == p.PatientBundleId)
                             .Sum(s => (decimal?)s.TransferValue) ?? 0))
-                        * (decimal)bi.Price
+                        * bi.Price
                 })
             }).ToListAsync();
 
@@ -85,15 +85,15 @@ namespace BeldaRex.PatientSection
 
                 foreach (var detail in bundleDetails)
                 {
-                    // This is the remaining quantity, not money. A count of 10 with 3 consumed and
-                    // 2 transferred leaves 5; at a price of 40 the remaining money is 200.
-                    var consumingValue = detail.Count - detail.TotalConsuming - detail.TotalTransfer;
+                    // A count of 10 with 3 consumed and 2 transferred leaves 5; at a price of 40 the
+                    // remaining money is 200.
+                    var remainingCount = detail.Count - detail.TotalConsuming - detail.TotalTransfer;
                     result.Add(MapExportRow(
                         row.Code, row.PatientName, row.BundleName, row.PatientBundleStatus,
                         row.PurchaseDate, row.ExpirationDate, row.ClinicBranch,
                         row.TotalPrice, row.TotalPaid, totalDebit,
                         detail.OperationName, detail.Count, detail.Price,
-                        detail.TotalConsuming, detail.TotalTransfer, consumingValue, detail.RemainingMoney));
+                        detail.TotalConsuming, detail.TotalTransfer, remainingCount, detail.RemainingMoney));
                 }
             }
 

@@ -101,14 +101,14 @@ namespace BeldaRex.PatientSection
                       RemainingMoney = p.ReturnedPatientBundle.Any() ? 0m :
                         ((decimal)bi.Count
                          - (bi.PatientBundleConsuming.Where(s => s.BundleItemId == bi.BundleItemId && s.PatientBundleId == p.PatientBundleId).Sum(s => (decimal?)s.Consuming) ?? 0)
-                         - (bi.PatientBundleItemTransfer.Where(s => s.BundleItemId == bi.BundleItemId && s.PatientBundleId == p.PatientBundleId).Sum(s => (decimal?)s.TransferValue) ?? 0)) * (decimal)bi.Price
+                         - (bi.PatientBundleItemTransfer.Where(s => s.BundleItemId == bi.BundleItemId && s.PatientBundleId == p.PatientBundleId).Sum(s => (decimal?)s.TransferValue) ?? 0)) * bi.Price
                     })
                   }).Skip(model.Skip).Take(model.Take).ToListAsync();
 
       // Totals across every filtered sale, not just the current page, and skips any sale with a
       // refund so those count as zero unused, matching RemainingMoney. The nullable casts with ??
       // 0 keep empty consumption or transfer sets from yielding a null SQL SUM.
-      var returnedPatientBundle = query.Where(p => !p.ReturnedPatientBundle.Any())
+      var unreturnedBundleItems = query.Where(p => !p.ReturnedPatientBundle.Any())
       .SelectMany(p => p.Bundle.BundleItem.Select(bi => new
       {
         bi.Count,
@@ -119,8 +119,8 @@ namespace BeldaRex.PatientSection
       // Each item's unused money is (Count - consumed - transferred) * Price, so a sale with Count
       // 10, 3 consumed, 2 transferred and Price 50 adds 250. A total that is negative or null is
       // not guarded here.
-      var UnusedMoney = await returnedPatientBundle.SumAsync(x =>
-      ((decimal)x.Count - x.Consuming - x.Transfer) * (decimal)x.Price);
+      var UnusedMoney = await unreturnedBundleItems.SumAsync(x =>
+      ((decimal)x.Count - x.Consuming - x.Transfer) * x.Price);
 
 
       // Kept as an anonymous object so the response can carry more summary totals next to the page

@@ -160,13 +160,11 @@ public class PatientMoneyTransactionCommonHelper : BaseCommonHelper, IPatientMon
                 ReturnedReceipts = returnsByTx.GetValueOrDefault(p.PatientMoneyTransactionId) ?? new List<object>()
             }).ToList();
 
-            var searchResponse = new SearchResponseViewModel
+            return new SearchResponseViewModel
             {
                 Total = dbCount,
                 Data = data
             };
-
-            return searchResponse;
         }
         catch (Exception err)
         {
