@@ -92,25 +92,25 @@ public class BaseCommonHelper : IBaseCommonHelper
     {
         // Throws when there is no row for this clinic and type, or when the JSON deserialises to
         // null. Malformed JSON also throws, from JsonConvert.
-        var data = JsonConvert.DeserializeObject<T>((await db.ClinicConfigs.FirstOrDefaultAsync(s => s.ClinicId == clinicId && (int)s.TypeId == (int)type) ?? throw new Exception("Error in Clinic Config")).Json);
+        var data = JsonConvert.DeserializeObject<T>((await db.ClinicConfigs.FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.TypeId == type) ?? throw new Exception("Error in Clinic Config")).Json);
         return data ?? throw new Exception("Error in Clinic Config");
     }
 
     public T ClinicConfigSync<T>(int clinicId, ClinicConfigTypeEnum type) where T : class
     {
-        var data = JsonConvert.DeserializeObject<T>((db.ClinicConfigs.FirstOrDefault(s => s.ClinicId == clinicId && (int)s.TypeId == (int)type) ?? throw new Exception("Error in Clinic Config")).Json);
+        var data = JsonConvert.DeserializeObject<T>((db.ClinicConfigs.FirstOrDefault(s => s.ClinicId == clinicId && s.TypeId == type) ?? throw new Exception("Error in Clinic Config")).Json);
         return data ?? throw new Exception("Error in Clinic Config");
     }
 
     public async Task<T> ClinicUserConfig<T>(string clinicUserId, ClinicUserConfigTypeEnum type) where T : class
     {
-        var data = JsonConvert.DeserializeObject<T>((await db.ClinicUserConfigs.FirstOrDefaultAsync(s => s.ClinicUserId == clinicUserId && (int)s.TypeId == (int)type) ?? throw new Exception("Error in ClinicUser Config")).Json);
+        var data = JsonConvert.DeserializeObject<T>((await db.ClinicUserConfigs.FirstOrDefaultAsync(s => s.ClinicUserId == clinicUserId && s.TypeId == type) ?? throw new Exception("Error in ClinicUser Config")).Json);
         return data ?? throw new Exception("Error in ClinClinicUseric Config");
     }
 
     public T ClinicUserConfigSync<T>(string clinicUserId, ClinicUserConfigTypeEnum type) where T : class
     {
-        var data = JsonConvert.DeserializeObject<T>((db.ClinicUserConfigs.FirstOrDefault(s => s.ClinicUserId == clinicUserId && (int)s.TypeId == (int)type) ?? throw new Exception("Error in ClinicUser Config")).Json);
+        var data = JsonConvert.DeserializeObject<T>((db.ClinicUserConfigs.FirstOrDefault(s => s.ClinicUserId == clinicUserId && s.TypeId == type) ?? throw new Exception("Error in ClinicUser Config")).Json);
         return data ?? throw new Exception("Error in ClinicUser Config");
     }
 

@@ -30,9 +30,8 @@ namespace BeldaRex
     /// </summary>
     public class MessageHelper : BaseCommonHelper, IMessageHelper
     {
-        IExternalApiLoggingService _externalLogService;
         private readonly SMSEgyptConfiguration smsEgyptOptions;
-        private readonly WhatsAppConfiguration options;
+        private readonly WhatsAppConfiguration whatsAppOptions;
 
         public MessageHelper(
             DraleTecContext db,
@@ -40,16 +39,15 @@ namespace BeldaRex
             IErrorLoggingService errorLogger,
             IHttpContextAccessor httpContextAccessor,
             IOptions<SMSEgyptConfiguration> smsEgyptOptions,
-            IOptions<WhatsAppConfiguration> options)
+            IOptions<WhatsAppConfiguration> whatsAppOptions)
 
             : base(db, externalLogService, errorLogger, httpContextAccessor)
 
         {
-            _externalLogService = externalLogService;
             this.smsEgyptOptions = smsEgyptOptions.Value;
-            this.options = options.Value;
+            this.whatsAppOptions = whatsAppOptions.Value;
             // The WhatsApp sender builds its requests from the same app-wide settings.
-            WhatsAppInterceptor.Config = this.options;
+            WhatsAppInterceptor.Config = this.whatsAppOptions;
         }
 
         /// <summary>
@@ -118,7 +116,7 @@ namespace BeldaRex
                     // PhoneNumberId, and the request path becomes that id followed by "/messages".
                     var phoneNumberId = !string.IsNullOrWhiteSpace(merged.WhatsAppPhoneNumberId)
                         ? merged.WhatsAppPhoneNumberId
-                        : options.PhoneNumberId;
+                        : whatsAppOptions.PhoneNumberId;
                     httpRequest = WhatsAppInterceptor.SendTemplateMessage(phoneNumberId + "/messages", whatsappMessage);
                     logType = HttpClientRequestLogTypeEnum.WhatsApp;
                     break;

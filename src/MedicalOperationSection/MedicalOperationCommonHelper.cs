@@ -60,8 +60,8 @@ namespace BeldaRex.MedicalOperationSection
         public async Task<MedicalOperation> EditMedicalOperation(MedicalOperationViewModel model, UserTypeEnum userType, int clinicId, string userId)
         {
             // A record from another clinic is treated as not found.
-            var medicalOperation = await db.MedicalOperations.FirstOrDefaultAsync(s => s.MedicalOperationId == model.MedicalOperationId && s.ClinicId == clinicId);
-            var data = medicalOperation ?? throw new Exception("Medical Operations not found");
+            var data = await db.MedicalOperations.FirstOrDefaultAsync(s => s.MedicalOperationId == model.MedicalOperationId && s.ClinicId == clinicId)
+                ?? throw new Exception("Medical Operations not found");
 
             data.OperationDate = model.OperationDate;
             data.Complaint = model.Complaint;
@@ -234,7 +234,7 @@ namespace BeldaRex.MedicalOperationSection
         public async Task<SearchResponseViewModel> SuggestByTerm(SuggestSearchModel model, int clinicId)
         {
 
-            var opQuery = db.MedicalOperations.Where(s => s.ClinicId == clinicId &&
+            var complaintQuery = db.MedicalOperations.Where(s => s.ClinicId == clinicId &&
                                                           (s.Complaint != null && s.Complaint.Contains(model.SearchTerm)))
                                               .Select(s => s.Complaint);
 
@@ -248,7 +248,7 @@ namespace BeldaRex.MedicalOperationSection
 
             // The three queries are awaited one after another because a single DbContext cannot
             // run queries concurrently.
-            var complaint = await opQuery.Take(5).ToListAsync();
+            var complaint = await complaintQuery.Take(5).ToListAsync();
             var diagnosis = await diagnosisQuery.Take(5).ToListAsync();
             var treatment = await treatmentQuery.Take(5).ToListAsync();
 

@@ -43,7 +43,7 @@ namespace BeldaRex.OperationSection
             // means a model with no filters returns every operation in the clinic. The Includes
             // have no effect once the Select projection is applied; only the projected columns are
             // loaded.
-            var result = db.Operations.Include(s => s.OperationDrug)
+            var query = db.Operations.Include(s => s.OperationDrug)
                 .Include(s => s.ClinicBranchOperation)
                 .Include(s => s.OperationCategory)
                 .Where(s => s.ClinicId == clinicId &&
@@ -72,12 +72,12 @@ namespace BeldaRex.OperationSection
                 }).AsNoTracking().OrderByDescending(s => s.Name);
             SearchResponseViewModel res = new SearchResponseViewModel()
             {
-                Total = await result.CountAsync()
+                Total = await query.CountAsync()
             };
             // Each call runs two queries, a count and then a page, so a row added or removed
             // between them can leave Total out of step with Data. Skip and Take come straight from
             // the model, so a Skip past Total returns an empty page with Total still set.
-            res.Data = await result.Skip(model.Skip)
+            res.Data = await query.Skip(model.Skip)
                                        .Take(model.Take)
                                        .ToListAsync();
 

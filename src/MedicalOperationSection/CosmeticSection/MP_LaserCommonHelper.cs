@@ -169,7 +169,7 @@ namespace BeldaRex.MedicalOperationSection.CosmeticSection
                 {
                     // Ids not found under this operation are skipped silently, so duplicate or
                     // stale ids in the deleted list cause no error.
-                    var item = await db.MP_Lasers.FirstOrDefaultAsync(bg => bg.MedicalOperationId == medicalOperationId && bg.MP_LaserId == itemId);
+                    var item = await db.MP_Lasers.FirstOrDefaultAsync(s => s.MedicalOperationId == medicalOperationId && s.MP_LaserId == itemId);
                     if (item is not null)
                     {
                         db.MP_Lasers.Remove(item);
